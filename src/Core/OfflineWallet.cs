@@ -71,7 +71,7 @@ namespace ZenraLor.Loyalty.Core
                         (prepare.OwnedSubset == null ? c.Evidence != "storno_order_returned_clone" : prepare.External != null ? !ExternalProof(Json.Read<ExternalReturnComplete>(body).SubsetEvidence, prepare, a, delta.Bonus) || c.FrontOrderId != Json.Read<ExternalReturnComplete>(body).SubsetEvidence.FrontOrderId || c.Evidence != "owned_subset_after_external_return"
                         : !Proof(c.SubsetEvidence, a, delta.Money) || c.FrontOrderId != c.SubsetEvidence.FrontOrderId || c.Evidence != "owned_subset_after_cheque_success"))
                         throw new InvalidOperationException("offline_return_completion_unproven");
-                    if (prepare.Bank != null) ZenraLor.Loyalty.Plugin.ManagedBankReturn.ValidateCompletion(prepare, c, RuleDecimal.Read(delta.Money, 2));
+                    if (prepare.Bank != null) ZenraLor.Loyalty.Core.ManagedBankReturn.ValidateCompletion(prepare, c, RuleDecimal.Read(delta.Money, 2));
                     // The refund is added only on the first completion. A repeated identical body
                     // just acknowledges.
                     if (a.Completion == null) { var pending = AppendReturn(s, sale, a.Cumulative); a.RefundId = pending.Event.Id; a.Completion = body; Save(s); }
