@@ -17,16 +17,6 @@ namespace ZenraLor.Loyalty
 {
     internal sealed partial class RuleCheckoutCoordinator
     {
-        private readonly object sync;
-        private readonly Bonuses bonuses;
-        private readonly Guid host;
-        private readonly string directory;
-        private readonly RuleCheckoutLocalStore store;
-        private readonly RuleCheckoutOutbox delivery;
-        private readonly HashSet<Guid> interruptedPayments;
-        private ManagedReturnStore managedReturns;
-        private CashPartialJournal CashJournal { get; }
-        internal OfflineWallet Offline { get; }
         /// <summary>
         /// Runs on startup under the lock. Local journals are replayed first: cash partials, item
         /// returns, then managed returns. Next come pending quotes and checkout records. Outbox
@@ -139,7 +129,7 @@ namespace ZenraLor.Loyalty
         public void PartialReturnSelected(Guid orderId, IEnumerable<(Guid ItemId, decimal Quantity)> items, Guid removalTypeId)
         {
             ReturnSelectionTrace.Capture(orderId, items, removalTypeId);
-            TraceReturn("PartialOrderItemsRemovalTypeSelected", "enter", orderId, removalTypeId, items: items);
+            TraceReturn("PartialOrderItemsRemovalTypeSelected", "enter", orderId, removalTypeId, selected: items);
             try {
                 // Orders this plugin does not own pass through untouched.
                 if (!Owns(orderId)) return;
@@ -323,7 +313,7 @@ namespace ZenraLor.Loyalty
                 if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
             } finally { if (File.Exists(temporary)) File.Delete(temporary); }
         }
-        private void Diagnostic(string kind, Guid? orderId, Guid? sourceId, decimal? sum, RefundEvidenceLine[] lines, RefundPaymentEvidence payment = null,
+        private void Diagnostic(string kind, Guid? orderId, Guid? sourceId = null, decimal? sum = null, RefundEvidenceLine[] lines = null, RefundPaymentEvidence payment = null,
             StornoEvidence storno = null, Guid? removalTypeId = default, Guid? callbackTransactionId = default)
         {
             // Each event gets its own randomly named file, so evidence is never overwritten.
