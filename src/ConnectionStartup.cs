@@ -87,7 +87,7 @@ namespace ZenraLor.Loyalty
                     string code = view.ShowKeyboard(Caption, "", false, 2048, false, true, "Подключить", "Отмена");
                     // A null code means the user cancelled, and nothing is saved.
                     if (code == null) return;
-                    var client = new ConnectionClient(new Uri("https://app.zenralor.example"), deviceDirectory, Identity(terminal));
+                    var client = new ConnectionClient(new Uri("https://app.loyalty-service.example"), deviceDirectory, Identity(terminal));
                     var result = client.Connect(code);
                     Config.Save(stable, result.ConfigJson);
                     // This is set right after saving, so a failure in MarkConfigured or Publish

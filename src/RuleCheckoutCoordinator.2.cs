@@ -25,6 +25,8 @@ namespace ZenraLor.Loyalty {
 
     public RuleCheckoutCoordinator(Bonuses bonuses, string outbox) {
       this.bonuses = bonuses;
+      sync = new object(); returnCommand = new System.Threading.SemaphoreSlim(1, 1); returnTraceRun = Guid.NewGuid().ToString("N");
+      screenPayments = new Dictionary<Guid, IPaymentItem[]>(); approved = new Dictionary<Guid, string>(); externalObservationFailures = new HashSet<Guid>();
       Need(Guid.TryParse(bonuses.Config.RulesDiscountTypeId, out discountType) && discountType != Guid.Empty, "rules_discount_type_id_required");
       // Hashing the API address and token together ties all local state to one backend account.
       // Changing either gives a new identity, which the terminal.identity check refuses.
