@@ -188,6 +188,17 @@ namespace ZenraLor.Loyalty
                 {
                     runtime.Rules.PreviewBeforeDeletion(x.Item1);
                 }));
+                this.subscriptions.Add(notifications.PartialOrderItemsRemovalTypeSelected.Subscribe(delegate(
+                    ValueTuple<IOrder, IReadOnlyCollection<ValueTuple<Guid, decimal>>, IRemovalType, IUser,
+                        IViewManager> x)
+                {
+                    runtime.Rules.PartialReturnSelected(x.Item1.Id, x.Item2, x.Item3.Id);
+                }));
+                this.subscriptions.Add(notifications.RemovalTypeSelected.Subscribe(delegate(
+                    ValueTuple<IOrder, IRemovalType, IUser, IViewManager> x)
+                {
+                    runtime.Rules.RemovalSelected(x.Item1.Id, x.Item2.Id);
+                }));
                 this.subscriptions.Add(notifications.PaymentScreenUpdated.Subscribe(delegate(
                     ValueTuple<IPaymentScreenUpdatedContext, IViewManager> x)
                 {
@@ -199,6 +210,11 @@ namespace ZenraLor.Loyalty
                     delegate(ValueTuple<IOrder, IViewManager, IOperationService> x)
                 {
                     runtime.Rules.BeforePayment(x.Item1, x.Item3, x.Item2);
+                }));
+                this.subscriptions.Add(notifications.BeforePaymentAdded.Subscribe(
+                    delegate(ValueTuple<IPaymentItem, IOrder, IViewManager> x)
+                {
+                    runtime.Rules.BeforePaymentAdded(x.Item1, x.Item2, x.Item3);
                 }));
             }
             else

@@ -117,7 +117,7 @@ namespace ZenraLor.Loyalty
                     var (plan, _, _) = ItemReturnContext(id);
                     var quantities = plan.Settlement().Lines.ToDictionary(
                         x => x.LineId,
-                        x => RuleDecimal.Read(x.Quantity),
+                        x => RuleDecimal.Read(x.Quantity, 3),
                         StringComparer.Ordinal);
                     if (!vm.ShowYesNoPopup(
                             "Возврат ZenraLor",
@@ -199,10 +199,10 @@ namespace ZenraLor.Loyalty
                     foreach (var row in context.Plan.Settlement().Lines)
                     {
                         var returned = rule == null ? decimal.Zero :
-                            RuleDecimal.Read(rule.Lines.Single(x => x.LineId == row.LineId).ReturnedQuantity);
+                            RuleDecimal.Read(rule.Lines.Single(x => x.LineId == row.LineId).ReturnedQuantity, 3);
                         // Example: planned 3, already returned 1 gives remaining 2; entering 2
                         // stores cumulative 3, because quantities are cumulative, not increments.
-                        var remaining = RuleDecimal.Read(row.Quantity) - returned;
+                        var remaining = RuleDecimal.Read(row.Quantity, 3) - returned;
                         if (remaining == decimal.Zero)
                         {
                             continue;
@@ -223,7 +223,7 @@ namespace ZenraLor.Loyalty
                         {
                             return;
                         }
-                        var amount = RuleDecimal.Read(result.Result);
+                        var amount = RuleDecimal.Read(result.Result, 3);
                         Need(amount <= remaining, "item_return_quantity_exceeded");
                         if (amount > decimal.Zero)
                         {

@@ -65,10 +65,10 @@ namespace Front
             return Register;
         }
 
-        public IEnumerable<IPaymentType> GetPaymentTypes() { return PaymentTypes; }
+        public IEnumerable<IPaymentType> GetPaymentTypes() { return PaymentTypes.Select(Office); }
         public string GetPaymentSystemKey(IPaymentType paymentType) { return PaymentTypes.FirstOrDefault(t => t.Id == paymentType.Id)?.SystemKey; }
-        public IEnumerable<IDiscountType> GetDiscountTypes() { return DiscountTypes; }
-        public IDiscountType TryGetDiscountTypeById(Guid id) { return DiscountTypes.FirstOrDefault(t => t.Id == id); }
+        public IEnumerable<IDiscountType> GetDiscountTypes() { return DiscountTypes.Select(Office); }
+        public IDiscountType TryGetDiscountTypeById(Guid id) { return GetDiscountTypes().FirstOrDefault(t => t.Id == id); }
         public IProduct TryGetProductById(Guid id) { return Products.Values.FirstOrDefault(p => p.Id == id); }
 
         private static Product ProductNamed(string name)
@@ -96,19 +96,19 @@ namespace Front
         public IProductGroup TryGetParent() { return Group; }
     }
 
-    /// <summary>An active discount type; a manual one unless automatic.</summary>
+    /// <summary>A discount type, active unless `office disable` turned it off; a manual one unless automatic.</summary>
     internal sealed record DiscountType(Guid Id, string Name, bool IsAutomatic, bool DiscountByFlexibleSum, bool CanApplySelectively) : IDiscountType
     {
         public bool Deleted => false;
-        public bool IsActive => true;
+        public bool IsActive { get; init; } = true;
         public bool CanApplyManually => !IsAutomatic;
         public bool IsCardLoyalty => false;
     }
 
-    /// <summary>An enabled payment type; SystemKey is the key of its payment system (External types).</summary>
+    /// <summary>A payment type, enabled unless `office disable` turned it off; SystemKey is the key of its payment system (External types).</summary>
     internal sealed record PaymentType(Guid Id, string Name, PaymentTypeKind Kind, bool ProcessAsDiscount, IDiscountType DiscountType, string SystemKey) : IPaymentType
     {
-        public bool IsEnabled => true;
+        public bool IsEnabled { get; init; } = true;
         public bool FiscalizeAsDiscount => ProcessAsDiscount;
     }
 }

@@ -35,6 +35,7 @@ namespace Front
         private readonly Subject<ValueTuple<IOrder, IUser, IViewManager>> beforeDeleteOrder = new Subject<ValueTuple<IOrder, IUser, IViewManager>>();
         private readonly Subject<ValueTuple<IPaymentScreenUpdatedContext, IViewManager>> paymentScreenUpdated = new Subject<ValueTuple<IPaymentScreenUpdatedContext, IViewManager>>();
         private readonly Subject<ValueTuple<IOrder, IViewManager, IOperationService>> beforeProceedOrderPayment = new Subject<ValueTuple<IOrder, IViewManager, IOperationService>>();
+        private readonly Subject<ValueTuple<IPaymentItem, IOrder, IViewManager>> beforePaymentAdded = new Subject<ValueTuple<IPaymentItem, IOrder, IViewManager>>();
         /// <summary>The screen the cashier sees.</summary>
         private IScreen currentScreen;
 
@@ -53,6 +54,7 @@ namespace Front
         public IObservable<ValueTuple<IOrder, IUser, IViewManager>> BeforeDeleteOrder => beforeDeleteOrder;
         public IObservable<ValueTuple<IPaymentScreenUpdatedContext, IViewManager>> PaymentScreenUpdated => paymentScreenUpdated;
         public IObservable<ValueTuple<IOrder, IViewManager, IOperationService>> BeforeProceedOrderPayment => beforeProceedOrderPayment;
+        public IObservable<ValueTuple<IPaymentItem, IOrder, IViewManager>> BeforePaymentAdded => beforePaymentAdded;
 
         private void ShowScreen(IScreen screen)
         {

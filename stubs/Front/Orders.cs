@@ -43,7 +43,10 @@ namespace Front
 
         public void SubmitChanges(IEditSession session, ICredentials credentials)
         {
-            foreach (var edits in ((EditSession)session).Take().GroupBy(x => x.Key, x => x.Value))
+            var taken = ((EditSession)session).Take();
+            // Each payment row the session adds is announced first (PaymentScreen.cs); a refusal drops the session.
+            foreach (var row in ((EditSession)session).TakePayments()) BeforeAdding(row.Value, GetOrderById(row.Key));
+            foreach (var edits in taken.GroupBy(x => x.Key, x => x.Value))
                 Change(edits.Key, s => { foreach (var edit in edits) edit(s); });
         }
 
@@ -119,6 +122,8 @@ namespace Front
         public Guid Id;
         public int Number, Revision;
         public OrderStatus Status;
+        /// <summary>On the order a storno made: the storned order.</summary>
+        public Guid? StornedOrderId;
         public Guid Guest = Guid.NewGuid();
         public List<ProductLine> Items = new List<ProductLine>();
         public List<DiscountLine> Discounts = new List<DiscountLine>();
@@ -187,7 +192,7 @@ namespace Front
     {
         public Order(OrderState s)
         {
-            Id = s.Id; Number = s.Number; Revision = s.Revision; Status = s.Status;
+            Id = s.Id; Number = s.Number; Revision = s.Revision; Status = s.Status; StornedOrderId = s.StornedOrderId;
             var live = s.Items.Where(i => !i.Deleted).ToList();
             var off = live.ToDictionary(i => i.Id, i => 0m);
             var discounts = new List<IDiscountItem>();
@@ -220,7 +225,7 @@ namespace Front
         public decimal ResultSum { get; }
         public bool WasPrepaid => false;
         public bool IsFiscalizedBeforePayment => false;
-        public Guid? StornedOrderId => null;
+        public Guid? StornedOrderId { get; }
         public Guid? ParentOrderId => null;
         public Guid? GroupOrderId => null;
         public IReadOnlyList<IOrderRootItem> Items { get; }
@@ -286,6 +291,10 @@ namespace Front
 
         private void Add(IOrder order, Action<OrderState> edit) { edits.Add(new KeyValuePair<Guid, Action<OrderState>>(order.Id, edit)); }
 
+        /// <summary>The payment rows the gathered changes add, by order; taken like the changes.</summary>
+        private List<KeyValuePair<Guid, PaymentItem>> payments = new List<KeyValuePair<Guid, PaymentItem>>();
+        public List<KeyValuePair<Guid, PaymentItem>> TakePayments() { var taken = payments; payments = new List<KeyValuePair<Guid, PaymentItem>>(); return taken; }
+
         public void AddOrderExternalData(string key, ExternalDataItem item, IOrder order) { Add(order, s => s.Data[key] = item.Value); }
         public void DeleteOrderExternalData(string key, IOrder order) { Add(order, s => s.Data.Remove(key)); }
         public void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order) { Add(order, s => s.AddDiscount(sum, discountType)); }
@@ -294,11 +303,13 @@ namespace Front
 
         public void AddPaymentItem(Guid id, decimal sum, IPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, ICurrencyInfo currencyInfo, IGuest guest)
         {
+            var row = new PaymentItem(id, sum, PaymentStatus.NotProcessed, paymentType, additionalData, guest?.Id, FrontHost.HostPointOfSale);
+            payments.Add(new KeyValuePair<Guid, PaymentItem>(order.Id, row));
             Add(order, s =>
             {
                 if (s.Status == OrderStatus.Closed || sum < 0 || s.Payments.Any(p => p.Id == id))
                     throw new InvalidOperationException("payment " + id + " of " + sum + " can't be added to order " + s.Number);
-                s.Payments.Add(new PaymentItem(id, sum, PaymentStatus.NotProcessed, paymentType, additionalData, guest?.Id, FrontHost.HostPointOfSale));
+                s.Payments.Add(row);
             });
         }
 
@@ -308,6 +319,7 @@ namespace Front
             {
                 if (s.Payments.RemoveAll(p => p.Id == payment.Id && p.Status != PaymentStatus.Processed) == 0)
                     throw new InvalidOperationException("no unprocessed payment " + payment.Id + " on order " + s.Number);
+                s.Discounts.RemoveAll(d => d.Payment?.Id == payment.Id);
             });
         }
     }

@@ -8,13 +8,29 @@
 // FrontHost is split by area: this file holds the frame, loading and the command loop; Context.cs
 // the log, integration and view manager; Catalog.cs the terminal, users, products, payment and
 // discount types; Orders.cs orders and edit sessions; Buttons.cs what plug-ins register;
-// Notifications.cs the notifications; Pending.cs the SDK members not supported yet. An area adds
-// its commands with [Command] on a method taking the rest of the line; `help` lists them all.
+// Notifications.cs the notifications; Payments.cs paying; PaymentScreen.cs the payment screen's
+// tenders and buttons; Cheques.cs the bill and fiscal cheques;
+// Storno.cs storno and past orders; Scanner.cs the scanner; Office.cs office set-up changes;
+// Screens.cs the closed-orders screen and the register's state; Pending.cs the SDK members not
+// supported yet. An area adds its commands with [Command] on a method taking the rest of the
+// line; `help` lists them all.
 //
 // Commands:
 //   order                          a new order, shown on its edit screen; it becomes the current order
 //   item <product> <price> [qty]   add a catalogue product (coffee, soup) to the current order
 //   button <caption>               press an order-edit-screen button on the current order
+//   barcode <code>                 scan a barcode on the current order's edit screen (Scanner.cs)
+//   bill, bill-cancel              print the bill / cancel it (Cheques.cs)
+//   payscreen, back                go to the payment screen / back to the order (Payments.cs)
+//   payment <type> [sum]           add a payment (cash, card, bonus) on the payment screen
+//   payment-data <type> <sum> <data>  a payment added by another system with custom data
+//   payment-delete <n>             delete (or cancel a processed) payment row n
+//   pay                            pay and close the order: payments processed, fiscal cheque
+//   paybutton <caption>            press a plug-in's payment-screen button (PaymentScreen.cs)
+//   storno                         storno the current closed order (Storno.cs)
+//   past-storno <n> [type]         return past order n in full
+//   closed <caption>               press a closed-order-screen button on the current closed order (Screens.cs)
+//   office disable|enable <name>   turn a payment or discount type off or on in the office set-up (Office.cs)
 //   menu <caption>                 press a plug-ins-menu button
 //   buttons                        list what the plug-ins registered: buttons, payment systems,
 //                                  cheque task processors, notification subscriptions

@@ -112,7 +112,8 @@ namespace LoyaltyService
         private object Poll(Terminal t)
         {
             var command = t.Commands.Count == 0 ? null : t.Commands.Dequeue();
-            if (command != null) t.Reports[command.RunId] = null;
+            // A run handed out again keeps the report it already has.
+            if (command != null && !t.Reports.ContainsKey(command.RunId)) t.Reports[command.RunId] = null;
             return new CashSelfCheckPoll { Command = command };
         }
 
@@ -124,6 +125,14 @@ namespace LoyaltyService
             Need(report == null, 409, "self_check_run_closed");
             t.Reports[id.ToString()] = Json.Read<CashSelfCheckReport>(body);
             return new Receipt { Id = id.ToString(), State = "received" };
+        }
+
+        internal string Received()
+        {
+            lock (sync)
+                return Json.Write(terminals.Select(t => new Received { Status = t.Status, RulesStatus = t.RulesStatus,
+                    Reports = new Dictionary<string, CashSelfCheckReport>(t.Reports), Observations = t.Observations.Values.ToArray(),
+                    Requests = replies.Keys.Where(k => k.StartsWith(t.Id + " ", StringComparison.Ordinal)).Select(k => k.Substring(t.Id.Length + 1)).ToArray() }).ToArray());
         }
 
         private object Observation(Terminal t, string id, string body)
@@ -149,6 +158,15 @@ namespace LoyaltyService
         [DataMember(Name = "api_url")] public string ApiUrl;
         [DataMember(Name = "token")] public string Token;
         [DataMember(Name = "rules_checkout_enabled")] public bool RulesCheckoutEnabled;
+    }
+    [DataContract] sealed class Received
+    {
+        [DataMember(Name = "status")] public StatusRequest Status;
+        [DataMember(Name = "rules_status")] public RuleStatusRequest RulesStatus;
+        [DataMember(Name = "self_check_reports")] public Dictionary<string, CashSelfCheckReport> Reports;
+        [DataMember(Name = "setup_observations")] public RuleSetupObservation[] Observations;
+        /// <summary>The keyed requests taken ("path key"), in the order they came.</summary>
+        [DataMember(Name = "requests")] public string[] Requests;
     }
     [DataContract] sealed class Receipt
     {

@@ -3,6 +3,7 @@
 // wire decisions of DESIGN.md ("Back-end service stand-in"); its state lives in memory, seeded from
 // the JSON file given at start (seed.example.json shows the shape).
 //   dotnet run --project stubs/LoyaltyService -- --seed <seed.json> --urls http://127.0.0.1:5080
+// On shutdown it prints what it received from the terminals (LoyaltyServiceHost.Received).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +37,7 @@ namespace LoyaltyService
             {
                 Console.WriteLine("Loyalty service stand-in listening on " + host.Url);
                 host.WaitForShutdown();
+                Console.WriteLine("Received: " + host.Received());
             }
             return 0;
         }
@@ -45,9 +47,13 @@ namespace LoyaltyService
     public sealed class LoyaltyServiceHost : IDisposable
     {
         private readonly WebApplication app;
+        private readonly Service service;
         public string Url { get; }
 
-        private LoyaltyServiceHost(WebApplication app) { this.app = app; Url = app.Urls.First(); }
+        private LoyaltyServiceHost(WebApplication app, Service service) { this.app = app; this.service = service; Url = app.Urls.First(); }
+
+        /// <summary>What the terminals sent that the service keeps (status, self-check reports, setup observations, keyed requests in order), as JSON.</summary>
+        public string Received() { return service.Received(); }
 
         /// <summary>
         /// Other arguments (such as Kestrel's certificate settings) go to the host's configuration.
@@ -61,7 +67,7 @@ namespace LoyaltyService
             var app = builder.Build();
             app.Run(new RequestDelegate(service.Handle));
             app.StartAsync().GetAwaiter().GetResult();
-            return new LoyaltyServiceHost(app);
+            return new LoyaltyServiceHost(app, service);
         }
 
         public void WaitForShutdown() { app.WaitForShutdown(); }

@@ -160,6 +160,12 @@ namespace Resto.Front.Api
         IObservable<ValueTuple<IOrder, IUser, IViewManager>> BeforeDeleteOrder { get; }
         IObservable<ValueTuple<IPaymentScreenUpdatedContext, IViewManager>> PaymentScreenUpdated { get; }
         IObservable<ValueTuple<IOrder, IViewManager, IOperationService>> BeforeProceedOrderPayment { get; }
+        /// <summary>(payment row about to be added, its order, view manager): raised before a payment row is added to an order.</summary>
+        IObservable<ValueTuple<IPaymentItem, IOrder, IViewManager>> BeforePaymentAdded { get; }
+        /// <summary>(closed order, its items chosen for a partial return with their quantities, removal type, user, view manager): a handler's exception cancels the return.</summary>
+        IObservable<ValueTuple<IOrder, IReadOnlyCollection<ValueTuple<Guid, decimal>>, IRemovalType, IUser, IViewManager>> PartialOrderItemsRemovalTypeSelected { get; }
+        /// <summary>(order, removal type chosen for its storno, user, view manager): a handler's exception cancels the storno.</summary>
+        IObservable<ValueTuple<IOrder, IRemovalType, IUser, IViewManager>> RemovalTypeSelected { get; }
     }
 }
 

@@ -22,11 +22,12 @@ namespace ZenraLor.Loyalty.Tests
         public string Configs => Path.Combine(Root, "configs");
 
         /// <param name="extra">More config members, each written as <c>,"key":value</c>.</param>
-        public FrontRun WithConfig(string extra = "")
+        /// <param name="offline">The seed's "offline" entry (leases granted), instead of null.</param>
+        public FrontRun WithConfig(string extra = "", string offline = null)
         {
             string seed = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(seed, "stubs/LoyaltyService/seed.example.json"))) seed = Path.GetDirectoryName(seed);
-            Service = LoyaltyServiceHost.Start(File.ReadAllText(Path.Combine(seed, "stubs/LoyaltyService/seed.example.json")));
+            Service = LoyaltyServiceHost.Start(File.ReadAllText(Path.Combine(seed, "stubs/LoyaltyService/seed.example.json")).Replace("\"offline\": null", "\"offline\": " + (offline ?? "null")));
             string file = Path.Combine(Configs, Core.Config.FileName);
             File.WriteAllText(file, "{\"api_url\":\"" + Service.Url + "\",\"token\":\"pos-token-example-1\",\"outbox_dir\":\"" + Path.Combine(Root, "outbox") + "\"" + extra + "}");
             File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
