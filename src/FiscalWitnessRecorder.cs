@@ -40,7 +40,7 @@ namespace ZenraLor.Loyalty {
                 // With no explicit operation, a refund may be re-rendered as a sell only if the
                 // before phase left exactly one clean, non-conflicting binding whose refund shape,
                 // order linkage and fingerprint match the task now being printed.
-                if (operation == null && task.Sales != null) {
+                if (operation == null && task.IsRefund && task.Sales != null) {
                     var canonical = task.Sales.All(
                         x => x != null && x.ProductId != Guid.Empty);
                     if (canonical && before != null && before.BeforeCount > 0 &&

@@ -425,13 +425,6 @@ namespace ZenraLor.Loyalty
                 PreviewReturns.Authorize(owned, task, device);
                 return true;
             }
-            if (!task.IsRefund) return false;
-            var original = pastOrderId ?? task.OrderId;
-            var source = Owns(original);
-            // A refund counts as tracked when it has a past order or the source is ours. It is
-            // allowed directly only when it is the managed return currently invoking.
-            PreviewReturnPolicy.RequireTracked(pastOrderId != null || source,
-                source, pastOrderId == null && invokingReturn == original);
             return false;
         }
 

@@ -49,8 +49,9 @@ namespace Front
         {
             new PaymentType(Guid.Parse("389395e1-3e41-4276-91b5-a5584a1a9896"), "Наличные", PaymentTypeKind.Cash, false, null, null),
             new PaymentType(Guid.Parse("760b2637-5277-4739-aaac-b8a45d515a16"), "Банковская карта", PaymentTypeKind.Card, false, null, null),
-            // Processed as a discount: the bonus payment makes its own discount type.
-            new PaymentType(Guid.Parse("2f0c8a51-6d3e-4b7a-9c15-8e4d2a6b0f93"), "Бонусы ZenraLor", PaymentTypeKind.External, true, BonusPaymentDiscount, "zenralor_bonus"),
+            // Fiscalized as a discount but not processed as one, as the plug-in's bonus returns need it
+            // (OwnedReturn.cs); processed as a discount, it would make its own discount type.
+            new PaymentType(Guid.Parse("2f0c8a51-6d3e-4b7a-9c15-8e4d2a6b0f93"), "Бонусы ZenraLor", PaymentTypeKind.External, false, BonusPaymentDiscount, "zenralor_bonus") { FiscalizeAsDiscount = true },
         };
 
         public ICredentials GetDefaultCredentials() { return Cashier; }
@@ -109,6 +110,6 @@ namespace Front
     internal sealed record PaymentType(Guid Id, string Name, PaymentTypeKind Kind, bool ProcessAsDiscount, IDiscountType DiscountType, string SystemKey) : IPaymentType
     {
         public bool IsEnabled { get; init; } = true;
-        public bool FiscalizeAsDiscount => ProcessAsDiscount;
+        public bool FiscalizeAsDiscount { get; init; }
     }
 }

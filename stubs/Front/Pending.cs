@@ -16,7 +16,5 @@ namespace Front
         {
             return new NotSupportedException("the front stand-in does not support " + member + " yet (" + jobs + ")");
         }
-
-        public ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister) { throw Pending("TryGetCafeSessionByCashRegister", "cash register and cheque tasks"); }
     }
 }

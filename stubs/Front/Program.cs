@@ -11,7 +11,8 @@
 // Notifications.cs the notifications; Payments.cs paying; PaymentScreen.cs the payment screen's
 // tenders and buttons; Cheques.cs the bill and fiscal cheques;
 // Storno.cs storno and past orders; Scanner.cs the scanner; Office.cs office set-up changes;
-// Screens.cs the closed-orders screen and the register's state; Pending.cs the SDK members not
+// Screens.cs the closed-orders screen and the register's state; Returns.cs the past-orders screen,
+// partial returns and deletions; Pending.cs the SDK members not
 // supported yet. An area adds its commands with [Command] on a method taking the rest of the
 // line; `help` lists them all.
 //
@@ -30,6 +31,9 @@
 //   storno                         storno the current closed order (Storno.cs)
 //   past-storno <n> [type]         return past order n in full
 //   closed <caption>               press a closed-order-screen button on the current closed order (Screens.cs)
+//   past <n> <caption>             press a past-order-screen button on past order n (Returns.cs)
+//   partial-return <i>:<qty> ...   return quantities of the current closed order's items: refund cheque
+//   send, delete-item <i>, delete-order  send items to the kitchen; delete an item or the order
 //   office disable|enable <name>   turn a payment or discount type off or on in the office set-up (Office.cs)
 //   menu <caption>                 press a plug-ins-menu button
 //   buttons                        list what the plug-ins registered: buttons, payment systems,

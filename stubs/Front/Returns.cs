@@ -1,11 +1,12 @@
-// Stand-in of the POS front (see Program.cs): returns and deletions. The past-orders screen presses a
-// plug-in's button on a past order; on the closed-orders screen the cashier chooses items of the
-// current closed order to return (PartialOrderItemsRemovalTypeSelected, then the refund cheque of
-// those items on the same order) and chooses the removal type of a storno (RemovalTypeSelected,
-// raised by `storno`). Items are deleted from an order (BeforeDeletePrintedItems or
-// BeforeDeleteNonPrintedItems) and orders are deleted (BeforeDeleteOrder). Each Before… notification
-// and each selection is cancelled by a subscriber's exception. A storno order reads back as a past
-// order whose returned rows are deleted without write-off, with negative amounts and sums.
+// Stand-in of the POS front (see Program.cs): returns, deletions and the register's cash session.
+// The past-orders screen presses a plug-in's button on a past order; on the closed-orders screen
+// the cashier chooses items of the current closed order to return
+// (PartialOrderItemsRemovalTypeSelected, then the refund cheque of those items on the same order)
+// and the removal type of a storno (RemovalTypeSelected, raised by `storno`). Items are deleted
+// from an order (BeforeDeletePrintedItems or BeforeDeleteNonPrintedItems) and orders are deleted
+// (BeforeDeleteOrder). Each Before… notification and each selection is cancelled by a
+// subscriber's exception. A storno order reads back as a past order whose returned rows are
+// deleted without write-off, with negative amounts and sums.
 //   past <n> <caption>             press a past-order-screen button on past order n
 //   partial-return <i>:<qty> ...   return qty of the current closed order's item i (1, 2, ...)
 //   send                           send the current order's items to the kitchen: they are printed
@@ -15,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
@@ -34,11 +36,15 @@ namespace Front
         private readonly HashSet<Guid> deletedOrders = new HashSet<Guid>();
         /// <summary>Each row of a past-order storno, with the item it returns and the sum returned.</summary>
         private readonly Dictionary<Guid, (Guid Item, decimal Sum)> returnedRows = new Dictionary<Guid, (Guid, decimal)>();
+        private static readonly CafeSession RegisterSession = new CafeSession(Guid.Parse("3f2a9c5e-81d4-4b6a-9e07-5c1d2b3a4f60"), Register);
 
         public IObservable<ValueTuple<IOrder, IReadOnlyCollection<ValueTuple<Guid, decimal>>, IRemovalType, IUser, IViewManager>> PartialOrderItemsRemovalTypeSelected => partialOrderItemsRemovalTypeSelected;
         public IObservable<ValueTuple<IOrder, IRemovalType, IUser, IViewManager>> RemovalTypeSelected => removalTypeSelected;
 
         public IEnumerable<IRemovalType> GetActiveRemovalTypes() { return new[] { ReturnWithoutWriteoff }; }
+
+        /// <summary>The register's one cash session, open while the front runs (a bank return needs it).</summary>
+        public ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister) { return cashRegister?.Id == Register.Id ? RegisterSession : null; }
 
         [Command("past", "<order number> <caption>  press a past-order-screen button on a past order")]
         private void PastButton(string rest)
@@ -152,4 +158,5 @@ namespace Front
     }
 
     internal sealed record DeletionMethod(IRemovalType RemovalType) : IDeletionMethod;
+    internal sealed record CafeSession(Guid Id, ICashRegisterInfo CashRegister) : ICafeSession;
 }

@@ -1,8 +1,9 @@
 // Stand-in of the POS front (see Program.cs): storno and past orders. A closed order is also a past
 // order (GetPastOrder reads it back as one). A storno makes a new closed order whose StornedOrderId
 // is the returned one, after the payment systems have returned their payments and the refund cheque
-// is printed (Cheques.cs).
-//   storno                     storno the current closed order (the closed-order screen): each
+// is printed (Cheques.cs); it reads back as a past order of returned rows (Returns.cs).
+//   storno                     storno the current closed order (the closed-order screen): the
+//                              removal type chosen (RemovalTypeSelected, Returns.cs), each
 //                              processed External payment returned (ReturnPayment; Silently when it
 //                              was paid silently, or when a plug-in calls StornoOrder), the refund
 //                              cheque of the order, OrderStorned

@@ -49,11 +49,13 @@ namespace LoyaltyService
             // The step is measured against the refund before this attempt's own, so a repeat after completion gives the same amounts.
             var delta = OfflineWallet.RefundDelta(sale, a.Cumulative, o.Refunds.TakeWhile(x => x.Id != a.RefundId).LastOrDefault()?.Cumulative);
             decimal money = Amount(delta.Money), bonus = Amount(delta.Bonus);
+            // A bank return pays its money step to the card: its cheque evidence carries no cash.
+            decimal cash = prepare.Bank == null ? money : 0m;
             if (action == "credit")
             {
                 var c = Json.Read<ReturnCredit>(body);
                 Need(!a.Compensated && c.FrontTransactionId == prepare.FrontTransactionId && c.PaymentTypeId == prepare.PaymentTypeId && Amount(c.Amount) == bonus && bonus > 0
-                    && (prepare.OwnedSubset == null || (prepare.External == null ? Proof(c.SubsetEvidence, a, o.Id, money)
+                    && (prepare.OwnedSubset == null || (prepare.External == null ? Proof(c.SubsetEvidence, a, o.Id, cash)
                         : ExternalProof(Json.Read<ExternalReturnCredit>(body).SubsetEvidence, prepare, a, o.Id, bonus))), 409, "return_credit_binding");
                 Need(a.Credit == null || a.Credit == body, 409, "return_credit_conflict");
                 if (a.Credit == null) { a.Credit = body; a.EntryId = NewId(); o.Card.Balance += bonus; }
@@ -66,7 +68,7 @@ namespace LoyaltyService
                 Need(Guid.TryParse(c.FrontOrderId, out front) && front != Guid.Empty && front.ToString("N") != o.Id && !(bonus > 0 && a.Credit == null)
                     && (prepare.OwnedSubset == null ? c.Evidence == "storno_order_returned_clone"
                         : prepare.External != null ? ExternalProof(external, prepare, a, o.Id, bonus) && c.FrontOrderId == external.FrontOrderId && c.Evidence == "owned_subset_after_external_return"
-                        : Proof(c.SubsetEvidence, a, o.Id, money) && c.FrontOrderId == c.SubsetEvidence.FrontOrderId && c.Evidence == "owned_subset_after_cheque_success"), 409, "return_completion_unproven");
+                        : Proof(c.SubsetEvidence, a, o.Id, cash) && c.FrontOrderId == c.SubsetEvidence.FrontOrderId && c.Evidence == "owned_subset_after_cheque_success"), 409, "return_completion_unproven");
                 if (prepare.Bank != null) ManagedBankReturn.ValidateCompletion(prepare, c, prepare.OwnedSubset == null ? (decimal?)null : money);
                 if (a.Completion == null)
                 {
@@ -87,11 +89,11 @@ namespace LoyaltyService
                 OwnedSubset = prepare.OwnedSubset != null, ReservationFingerprint = a.Fingerprint, Money = delta.Money, Bonus = delta.Bonus, RefundId = a.RefundId };
         }
 
-        /// <summary>Cheque evidence names this reservation, a task, a device and a new front order, with cash equal to the money step.</summary>
-        private static bool Proof(OwnedReturnEvidence p, Attempt a, string order, decimal money)
+        /// <summary>Cheque evidence names this reservation, a task, a device and a new front order, with cash equal to the cash step.</summary>
+        private static bool Proof(OwnedReturnEvidence p, Attempt a, string order, decimal cash)
         {
             return p != null && p.Kind == "owned_subset_after_cheque_success" && p.ReservationFingerprint == a.Fingerprint && Id(p.TaskId) && Id(p.DeviceId)
-                && Id(p.FrontOrderId) && Guid.Parse(p.FrontOrderId).ToString("N") != order && Amount(p.CashAmount) == money;
+                && Id(p.FrontOrderId) && Guid.Parse(p.FrontOrderId).ToString("N") != order && Amount(p.CashAmount) == cash;
         }
 
         private static bool ExternalProof(OwnedExternalReturnEvidence p, ReturnPrepare prepare, Attempt a, string order, decimal bonus)

@@ -22,7 +22,10 @@ namespace Resto.Front.Api.Data.Payments
         Closed = Processed,
     }
 
-    public enum PaymentTypeKind { Cash, Card, CreditCard, Acquiring, Sbp, Loyalty, LoyaltyCard, CreditAccount, External }
+    // Callers use two names for the bank card tender: Card (RuleCheckoutCoordinator.IsBankTender,
+    // OriginalPastOrderSelection) and CreditCard (RuleCheckoutCoordinator.ReturnPayments, "card");
+    // the item return and the managed full return of one card payment must agree, so they share a value.
+    public enum PaymentTypeKind { Cash, Card, CreditCard = Card, Acquiring, Sbp, Loyalty, LoyaltyCard, CreditAccount, External }
 
     public enum FiscalPaymentTypeGroup { Cash }
 
