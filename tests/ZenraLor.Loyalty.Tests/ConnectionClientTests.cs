@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Xunit;
 using ZenraLor.Loyalty.Core;
 
@@ -11,7 +10,7 @@ namespace ZenraLor.Loyalty.Tests
         private const string Terminal = "11111111-1111-1111-1111-111111111111";
         private const string Head = "{\"terminal_id\":\"" + Terminal + "\",\"config\":{\"token\":\"t\",";
         private const string Good = Head + "\"api_url\":\"https://app.loyalty-service.example\",\"rules_checkout_enabled\":false}}";
-        private const string Device = "{\"Version\":1,\"FrontTerminalId\":\"00000000-0000-0000-0000-000000000000\",\"Nonce\":\""
+        private const string Device = "{\"Version\":1,\"FrontTerminalId\":\"5a0d6c1e-2b3f-4c5d-8e9f-0a1b2c3d4e5f\",\"Nonce\":\""
             + "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa\",\"TerminalId\":\"22222222-2222-2222-2222-222222222222\",";
 
         [Theory]
@@ -73,9 +72,8 @@ namespace ZenraLor.Loyalty.Tests
             finally { Directory.Delete(root, true); }
         }
 
-        // The host identity's constructor checks the SDK contract table, an embedded resource the
-        // SDK stand-in brings; Connect only copies the identity's values, all empty here.
-        private static ConnectionHostIdentity Identity() =>
-            (ConnectionHostIdentity)RuntimeHelpers.GetUninitializedObject(typeof(ConnectionHostIdentity));
+        // A host the SDK contract table accepts: a V9 front with the stand-in SDK's contract.
+        private static ConnectionHostIdentity Identity() => new ConnectionHostIdentity("9.1.0.0", "V9", "9.0.0.0",
+            new string('1', 64), Guid.Parse("5a0d6c1e-2b3f-4c5d-8e9f-0a1b2c3d4e5f"), FrontHostContracts.VerifySdk(typeof(Resto.Front.Api.PluginContext).Assembly));
     }
 }

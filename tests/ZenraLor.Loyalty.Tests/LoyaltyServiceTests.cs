@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using LoyaltyService;
 using Xunit;
 using ZenraLor.Loyalty.Core;
@@ -83,9 +82,8 @@ namespace ZenraLor.Loyalty.Tests
             }
         }
 
-        // As in ConnectionClientTests: the identity's constructor needs the SDK contract table, and
-        // the service takes any identity values.
-        private static ConnectionHostIdentity Identity() =>
-            (ConnectionHostIdentity)RuntimeHelpers.GetUninitializedObject(typeof(ConnectionHostIdentity));
+        // A host the SDK contract table accepts: a V9 front with the stand-in SDK's contract.
+        private static ConnectionHostIdentity Identity() => new ConnectionHostIdentity("9.1.0.0", "V9", "9.0.0.0",
+            new string('1', 64), Guid.Parse("5a0d6c1e-2b3f-4c5d-8e9f-0a1b2c3d4e5f"), FrontHostContracts.VerifySdk(typeof(Resto.Front.Api.PluginContext).Assembly));
     }
 }
