@@ -40,12 +40,12 @@ namespace ZenraLor.Loyalty.Core
 
         public Card Identify(string card)
         {
-            return Typed("cards/identify?card=" + Uri.EscapeDataString(card), null, Json.Read<Card>);
+            return Typed(IdentifyPath(card), null, Json.Read<Card>);
         }
 
         public Card Identify(string card, string orderId, decimal orderSum)
         {
-            return Typed("cards/identify?card=" + Uri.EscapeDataString(card) + "&order_id="
+            return Typed(IdentifyPath(card) + "&order_id="
                 + Uri.EscapeDataString(orderId) + "&order_sum=" + Money(orderSum), null, Json.Read<Card>);
         }
 
@@ -55,7 +55,7 @@ namespace ZenraLor.Loyalty.Core
         /// </summary>
         public Card IdentifyRules(string card)
         {
-            return Typed("cards/identify?card=" + Uri.EscapeDataString(card), null, raw =>
+            return Typed(IdentifyPath(card), null, raw =>
             {
                 Json.Read<PosProtocol>(raw);
                 return Json.Read<Card>(raw);
@@ -98,6 +98,11 @@ namespace ZenraLor.Loyalty.Core
                 return new ExecutionDispatch.Binding(order, Guid.Parse(reply.TerminalId), quote, generation,
                     reply.Fingerprint);
             });
+        }
+
+        private static string IdentifyPath(string card)
+        {
+            return "cards/identify?card=" + Uri.EscapeDataString(card);
         }
 
         public static string OrderId(Guid id)

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Security.Cryptography;
-using System.Text;
 using ZenraLor.Loyalty.Core;
 
 namespace LoyaltyService
@@ -144,10 +142,8 @@ namespace LoyaltyService
         internal static string Money(decimal value) { return PosApi.Money(value); }
         internal static decimal Amount(string value) { return RuleDecimal.Read(value, 2); }
         internal static string NewId() { return Guid.NewGuid().ToString(); }
-        internal static string Sha(string text)
-        {
-            using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
-        }
+        /// <summary>SHA-256 hex of the text, the plug-in's own fingerprint of a quote reply or a prepare body.</summary>
+        internal static string Sha(string text) { return OfflineWallet.CardKey(text); }
         internal static bool Id(string value) { Guid g; return Guid.TryParse(value, out g) && g != Guid.Empty; }
         internal static decimal Floor(decimal value) { return Math.Floor(value * 100) / 100; }
         internal static void Need(bool ok, int status, string code) { if (!ok) throw new Refusal(status, code); }

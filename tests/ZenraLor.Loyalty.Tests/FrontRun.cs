@@ -28,10 +28,16 @@ namespace ZenraLor.Loyalty.Tests
             string seed = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(seed, "stubs/LoyaltyService/seed.example.json"))) seed = Path.GetDirectoryName(seed);
             Service = LoyaltyServiceHost.Start(File.ReadAllText(Path.Combine(seed, "stubs/LoyaltyService/seed.example.json")).Replace("\"offline\": null", "\"offline\": " + (offline ?? "null")));
-            string file = Path.Combine(Configs, Core.Config.FileName);
-            File.WriteAllText(file, "{\"api_url\":\"" + Service.Url + "\",\"token\":\"pos-token-example-1\",\"outbox_dir\":\"" + Path.Combine(Root, "outbox") + "\"" + extra + "}");
-            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            WriteConfig(Service.Url, "pos-token-example-1", extra);
             return this;
+        }
+
+        /// <summary>Writes the plug-in's config (mode 600) for a back-end at this url.</summary>
+        public void WriteConfig(string url, string token, string extra = "")
+        {
+            string file = Path.Combine(Configs, Core.Config.FileName);
+            File.WriteAllText(file, "{\"api_url\":\"" + url + "\",\"token\":\"" + token + "\",\"outbox_dir\":\"" + Path.Combine(Root, "outbox") + "\"" + extra + "}");
+            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
 
         /// <summary>Runs the front on these command lines and gives back what it printed.</summary>

@@ -40,10 +40,7 @@ namespace ZenraLor.Loyalty.Tests
         [Fact]
         public void SelfCheckResendsAfterAFailureAndDropsOn404()
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
-            port.Stop();
+            string url = "http://127.0.0.1:" + Loopback.FreePort() + "/";
             var seen = new List<string>();
             var statuses = new Queue<int>(new[] { 503, 404 });
             using (var server = new HttpListener())
@@ -64,9 +61,7 @@ namespace ZenraLor.Loyalty.Tests
                         context.Response.Close(Encoding.UTF8.GetBytes(reply), false);
                     }
                 }, TaskCreationOptions.LongRunning);
-                string file = Path.Combine(run.Configs, Core.Config.FileName);
-                File.WriteAllText(file, "{\"api_url\":\"" + url.TrimEnd('/') + "\",\"token\":\"t\",\"outbox_dir\":\"" + Path.Combine(run.Root, "outbox") + "\"}");
-                File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                run.WriteConfig(url.TrimEnd('/'), "t");
                 string output = run.Run("wait 33");
                 string[] checks;
                 lock (seen) checks = seen.Where(x => x.Contains("self-check")).ToArray();
@@ -148,8 +143,7 @@ namespace ZenraLor.Loyalty.Tests
             using (var run = new FrontRun().WithConfig())
             using (var link = new Link(new Uri(run.Service.Url)))
             {
-                string file = Path.Combine(run.Configs, Core.Config.FileName);
-                File.WriteAllText(file, File.ReadAllText(file).Replace(run.Service.Url, link.Url));
+                run.WriteConfig(link.Url, "pos-token-example-1");
                 var output = new StringWriter();
                 FrontHost.Run(AppContext.BaseDirectory, run.Configs, new Script(link, "order", "item coffee 150 2", "button Карта ZenraLor", "1000001",
                     "payscreen", "payment bonus", "payment cash", "pay", "wait 1", "# down", "storno",
