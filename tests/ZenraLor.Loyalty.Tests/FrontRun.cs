@@ -40,11 +40,15 @@ namespace ZenraLor.Loyalty.Tests
             File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
 
-        /// <summary>Runs the front on these command lines and gives back what it printed.</summary>
+        /// <summary>
+        /// Runs the front on these command lines and gives back what it printed. The cashier starts
+        /// after the plug-in's timers have ticked once at start-up, as at a till: a press while that
+        /// tick runs (the setup report, the first flush) may be skipped by the plug-in on purpose.
+        /// </summary>
         public string Run(params string[] commands)
         {
             var output = new StringWriter();
-            FrontHost.Run(AppContext.BaseDirectory, Configs, new StringReader(string.Join("\n", commands)), output);
+            FrontHost.Run(AppContext.BaseDirectory, Configs, new StringReader("wait 1\n" + string.Join("\n", commands)), output);
             return output.ToString();
         }
 

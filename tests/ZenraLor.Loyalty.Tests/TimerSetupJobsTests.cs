@@ -145,7 +145,7 @@ namespace ZenraLor.Loyalty.Tests
             {
                 run.WriteConfig(link.Url, "pos-token-example-1");
                 var output = new StringWriter();
-                FrontHost.Run(AppContext.BaseDirectory, run.Configs, new Script(link, "order", "item coffee 150 2", "button Карта ZenraLor", "1000001",
+                FrontHost.Run(AppContext.BaseDirectory, run.Configs, new Script(link, "wait 1", "order", "item coffee 150 2", "button Карта ZenraLor", "1000001",
                     "payscreen", "payment bonus", "payment cash", "pay", "wait 1", "# down", "storno",
                     "order", "item soup 100", "payscreen", "payment cash", "pay", "past-storno 3", "menu Настроить ZenraLor", "1", "yes",
                     "# up", "restart", "wait 3", "order", "item soup 100", "button Карта ZenraLor", "1000001"), output);
