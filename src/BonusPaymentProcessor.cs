@@ -55,7 +55,7 @@ namespace ZenraLor.Loyalty
             {
                 // For rule-managed orders the payment sum is set to the bonus the rules selected,
                 // not to the balance from the service.
-                RuleAction(() => { var a = bonuses.Rules.SelectedBonus(order.Id); operations.ChangePaymentItemSum(a, a, a, paymentItem, order, operations.GetDefaultCredentials()); });
+                RuleAction(() => { var a = bonuses.Rules.SelectedBonus(order.Id); operations.ChangePaymentItemSum(a, 0, a, paymentItem, order, operations.GetDefaultCredentials()); });
                 return;
             }
             viewManager.ChangeProgressBarMessage("ZenraLor: проверяем бонусы…");

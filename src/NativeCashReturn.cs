@@ -152,9 +152,10 @@ namespace ZenraLor.Loyalty
                     Money = x.Sum.Value
                 };
             }).ToArray();
-            // Catches selected items that no cheque line covered. Duplicate ids on the cheque
-            // would also make the count differ.
-            Need(selected == null || lines.Length == selected.Count,
+            // Catches selected items that no cheque line covered, and an item on two cheque
+            // lines.
+            Need(selected == null || lines.Length == selected.Count &&
+                lines.Select(x => x.Id).Distinct().Count() == lines.Length,
                 "partial_return_cheque_lines_incomplete");
             return PastCashRefund.Build(frozen, task.Id.Value, lines,
                 task.CashPayment, history, "cheque");

@@ -59,13 +59,16 @@ namespace ZenraLor.Loyalty {
                 Need(!claims.Any(c => c.Attempt == claim.Attempt || c.Task == claim.Task), "preview_return_already_dispatched");
                 var bytes = Encoding.UTF8.GetBytes(Json.Write(claim));
                 Need(bytes.Length <= MaxClaimBytes, "preview_return_claim_size");
-                // CreateNew fails if the file already exists, which backs up the duplicate check.
-                // Flush(true) pushes the bytes to disk before returning.
-                using (var stream = new FileStream(Path.Combine(directory, claim.Attempt.ToString("N") + ".preview-return"),
-                    FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+                // The claim is written beside its name and moved into place whole, so a reader in
+                // another process never sees a partial claim. The move fails if the file already
+                // exists, which backs up the duplicate check. Flush(true) pushes the bytes to disk
+                // before the move.
+                var path = Path.Combine(directory, claim.Attempt.ToString("N") + ".preview-return");
+                using (var stream = new FileStream(path + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None)) {
                     stream.Write(bytes, 0, bytes.Length);
                     stream.Flush(true);
                 }
+                File.Move(path + ".tmp", path);
             }
         }
         /// <summary>

@@ -261,14 +261,15 @@ namespace ZenraLor.Loyalty
             {
                 Line before = baseline.Lines[i];
                 Line after = lines[i];
-                // The line's result sum must have dropped by exactly its quoted discount. For
-                // example, 10.00 with a 2.50 discount must read 7.50. Identity must also be
-                // unchanged, so product, quantity and category path are still the quoted ones.
-                Require(before.Identity() == after.Identity() && after.PreDiscountSum == before.PreDiscountSum - expected[before.LineId], "applied_line_net_mismatch_reset_required");
+                // The line's result sum must have dropped by exactly its quoted discount and its
+                // bonus paid as a discount. For example, 10.00 with a 2.50 discount must read
+                // 7.50. Identity must also be unchanged, so product, quantity and category path
+                // are still the quoted ones.
+                Require(before.Identity() == after.Identity() && after.PreDiscountSum == before.PreDiscountSum - expected[before.LineId] - (bonusDiscounts == null ? 0m : bonusDiscounts[before.LineId]), "applied_line_net_mismatch_reset_required");
             }
-            // The order total must fall by exactly the quoted sum, for example 50.00 with 7.50 of
-            // discounts gives 42.50.
-            Require(order.ResultSum == baseline.OrderTotal - sum, "applied_order_net_mismatch");
+            // The order total must fall by exactly the quoted sum and the bonus paid as a
+            // discount, for example 50.00 with 7.50 of discounts gives 42.50.
+            Require(order.ResultSum == baseline.OrderTotal - sum - (bonusDiscounts == null ? 0m : bonusDiscounts.Values.Sum()), "applied_order_net_mismatch");
             CheckRevision(baseline.HostDatabaseId, order.Id, order.Revision);
             return new Applied(baseline, order.Revision, marker, baseline.OrderTotal - sum, actual);
         }

@@ -109,13 +109,14 @@ namespace ZenraLor.Loyalty
             }
             try
             {
+                Dictionary<string, decimal> quantities;
                 lock (sync)
                 {
                     // For a full return each line's requested cumulative quantity is its whole
                     // planned quantity, so lines already partly returned are brought to their full
                     // amount.
                     var (plan, _, _) = ItemReturnContext(id);
-                    var quantities = plan.Settlement().Lines.ToDictionary(
+                    quantities = plan.Settlement().Lines.ToDictionary(
                         x => x.LineId,
                         x => RuleDecimal.Read(x.Quantity, 3),
                         StringComparer.Ordinal);
@@ -127,8 +128,13 @@ namespace ZenraLor.Loyalty
                     {
                         return;
                     }
+                }
 
-                    ExecuteItemReturnCore(id, quantities);
+                // Execution runs outside the lock, so callbacks that take the lock during the
+                // fiscal cheque can proceed.
+                ExecuteItemReturnCore(id, quantities);
+                lock (sync)
+                {
                     ShowItemReturnResult(id, vm);
                 }
             }

@@ -83,10 +83,12 @@ public sealed class Outbox {
             // The loop stops when a pass hits an unknown outcome or an auth failure, leaving the
             // remaining files for a later Flush.
             while (Interlocked.Exchange(ref requested, 0) == 1 && Pass()) { }
-            return Pending;
         } finally {
             Interlocked.Exchange(ref flushing, 0);
         }
+        // A call that came after the loop's last check found flushing still set and returned; its
+        // request is drained here.
+        return Volatile.Read(ref requested) == 1 ? Flush() : Pending;
     }
 
     bool Pass() {

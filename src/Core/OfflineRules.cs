@@ -63,10 +63,11 @@ namespace ZenraLor.Loyalty.Core
                 case "order_sum": return (S(c, "min") == "" || RuleDecimal.Read(basket.OrderTotal, 2) >= D(c, "min")) && (S(c, "max") == "" || RuleDecimal.Read(basket.OrderTotal, 2) <= D(c, "max"));
                 case "products": case "categories":
                     // The captured copy lets the lambda below read selected, because an out
-                    // parameter cannot be used inside a lambda.
+                    // parameter cannot be used inside a lambda. No listed product or category on
+                    // the basket fails the condition, even without a minimum quantity.
                     selected = new HashSet<string>(lines.Where(x => kind == "products" ? values.Contains(x.Product) : x.Categories.Any(values.Contains)).Select(x => x.Id), StringComparer.Ordinal);
                     var chosen = selected;
-                    return lines.Where(x => chosen.Contains(x.Id)).Sum(x => x.Quantity) >= D(c, "minimum_quantity");
+                    return chosen.Count > 0 && lines.Where(x => chosen.Contains(x.Id)).Sum(x => x.Quantity) >= D(c, "minimum_quantity");
                 // Any other value matches whenever some bonus is used.
                 case "payment": return S(c, "value") == "money_only" ? money > 0 && bonus == 0 : S(c, "value") == "bonuses_only" ? bonus > 0 && money == 0 : bonus > 0;
             }

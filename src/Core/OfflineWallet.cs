@@ -140,7 +140,9 @@ namespace ZenraLor.Loyalty.Core
                 if(current!=null){
                     if(!current.Sealed&&clock()<DateTimeOffset.Parse(current.Lease.ExpiresAt,CultureInfo.InvariantCulture))return current.Lease;
                     var old=s.Sales.Where(x=>x.Lease==current.Lease.Id).ToArray();
-                    if(old.Any(x=>!x.Cancelled&&(!x.Closed||x.SaleEvent==null||!x.SaleEvent.Acknowledged||x.Refunds.Any(r=>!r.Completed||!r.Acknowledged))))throw new InvalidOperationException("offline_reconciliation_pending");
+                    // An open return authorization on one of its sales keeps the lease open too.
+                    if(old.Any(x=>!x.Cancelled&&(!x.Closed||x.SaleEvent==null||!x.SaleEvent.Acknowledged||x.Refunds.Any(r=>!r.Completed||!r.Acknowledged)))||
+                        s.Returns.Any(x=>old.Any(sale=>sale.Basket.OrderId==x.Order)&&!x.Compensated&&x.Completion==null))throw new InvalidOperationException("offline_reconciliation_pending");
                     current.Sealed=true;Save(s);
                     var spent=old.Where(x=>!x.Cancelled).Sum(x=>RuleDecimal.Read(x.Basket.PlannedBonus,2));
                     // The close key comes only from the lease id and last sequence, so repeating
@@ -285,6 +287,9 @@ namespace ZenraLor.Loyalty.Core
                     if(!wasReturned(same.Event.Id))throw new InvalidOperationException("offline_outcome_unknown");
                     same.Completed=true;Save(s);return delta;
                 }
+                // A new snapshot waits for an open return authorization, which records its own
+                // refund when it completes.
+                if(s.Returns.Any(x=>x.Order==order&&!x.Compensated&&x.Completion==null))throw new InvalidOperationException("offline_return_pending");
                 if(sale.Refunds.Any(x=>!x.Completed))throw new InvalidOperationException("offline_outcome_unknown");
                 delta=RefundDelta(sale.Calculation,cumulative,sale.Refunds.LastOrDefault()?.Event.Cumulative);
                 var c=s.Cards.Single(x=>x.Lease.Id==sale.Lease);

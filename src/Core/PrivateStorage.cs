@@ -144,9 +144,10 @@ namespace ZenraLor.Loyalty.Core
                 // after the first check is refused.
                 CheckedPath(path);
                 // MoveFileEx flag 8 waits for the move to reach disk, and flag 1 allows
-                // overwriting the target.
+                // overwriting the target. File.Replace needs an existing target, so a first
+                // replacing write is a plain move.
                 if (Windows) { if (!MoveFileEx(temporary, path, 8 | (replace ? 1 : 0))) throw new IOException("private_storage_promotion_failed"); }
-                else if (replace) File.Replace(temporary, path, null); else File.Move(temporary, path);
+                else if (replace && Attributes(path).HasValue) File.Replace(temporary, path, null); else File.Move(temporary, path);
                 // The directory entry is synced so the rename survives a crash. Reading the file
                 // back confirms the promoted file holds exactly the content.
                 SyncDirectory(directory); if (!Equal(content, Read(path))) throw new IOException("private_storage_verify_failed");

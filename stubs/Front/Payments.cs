@@ -40,20 +40,21 @@ namespace Front
         /// <summary>The front's data of each payment row, by row id.</summary>
         private readonly Dictionary<Guid, PaymentContext> paymentContexts = new Dictionary<Guid, PaymentContext>();
 
-        public void ChangePaymentItemSum(decimal sum, decimal discountSum, decimal sumToProcess, IPaymentItem paymentItem, IOrder order, ICredentials credentials)
+        public void ChangePaymentItemSum(decimal sum, decimal tipSum, decimal sumToProcess, IPaymentItem paymentItem, IOrder order, ICredentials credentials)
         {
             Change(order.Id, s =>
             {
                 var row = s.Payments.FirstOrDefault(p => p.Id == paymentItem.Id);
-                if (row == null || row.Status != PaymentStatus.NotProcessed || sum < 0 || discountSum < 0 || discountSum > sum)
+                if (row == null || row.Status != PaymentStatus.NotProcessed || sum < 0 || tipSum < 0)
                     throw new InvalidOperationException("payment " + paymentItem.Id + " can't take the sum " + sum + " on order " + s.Number);
                 SetRow(s, row with { Sum = sum });
-                // The part processed as a discount becomes the payment's discount on the order.
+                // A payment of a type processed as a discount becomes the payment's discount on the order.
                 s.Discounts.RemoveAll(d => d.Payment?.Id == row.Id);
-                if (discountSum > 0 && row.Type.ProcessAsDiscount && row.Type.DiscountType != null)
-                    s.Discounts.Add(new DiscountLine(Guid.NewGuid(), row.Type.DiscountType, discountSum, null, s.Payments.First(p => p.Id == row.Id)));
+                if (sum > 0 && row.Type.ProcessAsDiscount && row.Type.DiscountType != null)
+                    s.Discounts.Add(new DiscountLine(Guid.NewGuid(), row.Type.DiscountType, sum, null, s.Payments.First(p => p.Id == row.Id)));
             });
             ContextOf(paymentItem).ToProcess = sumToProcess;
+            ContextOf(paymentItem).Tip = tipSum;
         }
 
         public void PayOrder(IOrder order, bool option1, ICredentials credentials, ChequeAdditionalInfo chequeInfo) { Pay(order.Id, true); }
@@ -183,7 +184,7 @@ namespace Front
                 }
                 context.Processed = sum;
                 Change(id, s => SetRow(s, s.Payments.First(p => p.Id == row.Id) with { Status = PaymentStatus.Processed }));
-                Print("  paid " + row.Type.Name + " " + Money(sum) + (context.Silent ? " (silently)" : ""));
+                Print("  paid " + row.Type.Name + " " + Money(sum) + (context.Tip > 0 ? " + tip " + Money(context.Tip) : "") + (context.Silent ? " (silently)" : ""));
             }
             order = (Order)GetOrderById(id);
             Cheque(OrderCheque(order, false), order, null);
@@ -272,6 +273,8 @@ namespace Front
         public Guid Transaction { get; } = Guid.NewGuid();
         /// <summary>The sum the payment system asked to process (ChangePaymentItemSum), else the row's sum.</summary>
         public decimal? ToProcess;
+        /// <summary>The tip the payment system set on the row (ChangePaymentItemSum).</summary>
+        public decimal Tip;
         public decimal Processed;
         public bool Silent;
         public string GetCustomData() { return customData; }

@@ -111,7 +111,7 @@ namespace Resto.Front.Api
         void AddOrderExternalData(string key, ExternalDataItem item, IOrder order, ICredentials credentials);
         IEditSession CreateEditSession();
         void SubmitChanges(IEditSession session, ICredentials credentials);
-        void ChangePaymentItemSum(decimal sum, decimal discountSum, decimal sumToProcess, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
+        void ChangePaymentItemSum(decimal sum, decimal tipSum, decimal sumToProcess, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
         void PayOrder(IOrder order, bool option1, ICredentials credentials, ChequeAdditionalInfo chequeInfo);
         /// <summary>Returns the storno order, whose StornedOrderId is the storned order.</summary>
         IOrder StornoOrder(IOrder order, ICredentials credentials);

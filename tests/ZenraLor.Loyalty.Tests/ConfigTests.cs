@@ -89,5 +89,18 @@ namespace ZenraLor.Loyalty.Tests
                 Assert.Contains("\"extra\":\"kept\"", File.ReadAllText(Path.Combine(stableDir, Config.FileName)));
             });
         }
+
+        // A replacing write makes the file when there is none yet, then replaces it.
+        [Fact]
+        public void ReplacingWriteCreatesThenReplaces()
+        {
+            InRoot((stableDir, legacyDir) =>
+            {
+                string file = Path.Combine(stableDir, Config.FileName);
+                PrivateStorage.AtomicWrite(file, new byte[] { 1 }, true);
+                PrivateStorage.AtomicWrite(file, new byte[] { 2 }, true);
+                Assert.Equal(new byte[] { 2 }, PrivateStorage.Read(file));
+            });
+        }
     }
 }

@@ -1,7 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
+using ZenraLor.Loyalty.Core;
 
 namespace ZenraLor.Loyalty.Tests
 {
@@ -111,6 +114,29 @@ namespace ZenraLor.Loyalty.Tests
                 Assert.Contains("[cheque] sale #1: Кофе 2 = 170.00; total 170.00; cash 170.00", output);
                 Assert.Contains("order 1 (Closed", output);
                 Assert.Equal(balance, Balance(run));
+            }
+        }
+
+        // J13 and J16 offline: while a return of a leased sale is prepared and open, the wallet
+        // records no other refund of it, and the expired lease is not closed under it.
+        [Fact]
+        public void OpenOfflineReturnHoldsRefundsAndTheLease()
+        {
+            using (var run = Start(true))
+            {
+                var later = TimeSpan.Zero;
+                var wallet = new OfflineWallet(new PosApi(run.Service.Url, "pos-token-example-1", TimeSpan.FromSeconds(5)), Path.Combine(run.Root, "wallet"), () => DateTimeOffset.UtcNow + later);
+                wallet.Warm("2000002");
+                string order = Guid.NewGuid().ToString("N");
+                var quote = wallet.Reserve("2000002", new RuleBasket { OrderId = order, OrderTotal = "150.00", PlannedBonus = "0.00", PaymentMode = "money_only",
+                    Lines = new[] { new RuleBasketLine { LineId = "line-1", ProductId = "0b8f5c3e-1d2a-4f6b-8c9d-2e3f4a5b6c7d", Quantity = "1", PreDiscountSum = "150.00" } } }).Calculation.Quote.Quote.Id;
+                wallet.Dispatch(order, () => { }, () => true);
+                wallet.Flush();
+                wallet.ReturnCommand(order, "prepare", Json.Write(new ReturnPrepare { AttemptId = Guid.NewGuid().ToString(), SettlementId = quote, TransactionId = "checkout:" + quote }));
+                var all = new RuleRefundInput { OrderId = order, Lines = new[] { new RuleReturnedLine { LineId = "line-1", ReturnedQuantity = "1", MoneyReturned = "150.00", BonusReturned = "0.00" } } };
+                Assert.Equal("offline_return_pending", Assert.Throws<InvalidOperationException>(() => wallet.Refund(order, all, d => { }, id => false)).Message);
+                later = TimeSpan.FromHours(2);
+                Assert.Equal("offline_reconciliation_pending", Assert.Throws<InvalidOperationException>(() => wallet.Warm("2000002")).Message);
             }
         }
 
