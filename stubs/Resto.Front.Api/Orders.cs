@@ -198,7 +198,7 @@ namespace Resto.Front.Api.Data.Orders
 
 namespace Resto.Front.Api.Data.Orders.Preorders
 {
-    // RuleCheckoutCoordinator.6.cs imports this namespace and names none of its types; the order
+    // RuleCheckoutCoordinator.ItemReturn.cs imports this namespace and names none of its types; the order
     // type, which that file reaches through past orders, is placed here so the namespace exists.
     public interface IOrderType { Guid Id { get; } }
 }
