@@ -58,14 +58,14 @@ namespace ZenraLor.Loyalty {
         /// <summary>
         /// The planned bonus is read at two decimals and must be positive.
         /// </summary>
-        public decimal SelectedBonus(Guid id){ lock(sync){decimal b=RuleDecimal.Read(Active(id).Response.Quote.Body.BonusPlanned,2);Need(b>0,"select_bonus_on_order_screen_first");return b;}}
+        public decimal SelectedBonus(Guid id){ lock(sync){decimal bonus=RuleDecimal.Read(Active(id).Response.Quote.Body.BonusPlanned,2);Need(bonus>0,"select_bonus_on_order_screen_first");return bonus;}}
         /// <summary>
         /// The first call records the front transaction, formatted as 32 hex digits with no dashes,
         /// and the payment id. A repeat call must carry the same pair. The sum must equal the
         /// planned bonus, and the card hash must be unchanged.
         /// </summary>
         public void Pay(IOrder order,Guid paymentId,decimal sum,Guid transactionId,string card){lock(sync){var plan=Active(order.Id);string invocation;Need(approved.TryGetValue(order.Id,out invocation)&&invocation==plan.QuoteId,"live_owned_payment_invocation_required");Need(sum==SelectedBonus(order.Id)&&Load(order.Id).CardHash==Hash(card),"bonus_payment_quote_mismatch");var state=Load(order.Id);string key=transactionId.ToString("N");Need(state.PaymentReservation&&state.TransactionId!=null,"payment_reservation_required");Need(state.FrontTransactionId==null||(state.FrontTransactionId==key&&state.PaymentId==paymentId),"bonus_transaction_changed");state.FrontTransactionId=key;state.PaymentId=paymentId;Save(order.Id,state);var server=ServerState(order.Id,plan);Need(server.State=="redeemed"&&server.Redemption?.TransactionId==state.TransactionId,"payment_reservation_changed");}}
-        private void SendRedemption(Guid id,RuleCheckoutPlan plan,RuleCheckoutCoordinator.RuntimeState state,string card){
+        private void SendRedemption(Guid id,RuleCheckoutPlan plan,RuntimeState state,string card){
             if(Offline.Owns(PosApi.OrderId(id))){var sale=Offline.Sale(PosApi.OrderId(id));Need(!sale.Cancelled&&sale.Calculation.Quote.Quote.Id==plan.QuoteId&&sale.Card==OfflineWallet.CardKey(card),"offline_reservation_changed");return;}
             // The key is built from the quote id, so queueing the same quote again reuses one
             // delivery key ("rr:" plus the quote id).
@@ -86,7 +86,7 @@ namespace ZenraLor.Loyalty {
         /// the wallet and returns without touching the delivery queue. The queue is waited on only
         /// when wait is true.
         /// </summary>
-        private void CancelCore(Guid id,RuleCheckoutCoordinator.RuntimeState state,RuleCheckoutPlan plan,bool wait){Need(!bonuses.CheckoutAdmitted(id),"owned_checkout_requires_reconciliation");state.CancelRequested=true;Save(id,state);approved.Remove(id);var offline=Offline.QuoteSnapshot(plan.QuoteId);if(offline!=null){if(!offline.Cancelled)Offline.Cancel(PosApi.OrderId(id));return;}
+        private void CancelCore(Guid id,RuntimeState state,RuleCheckoutPlan plan,bool wait){Need(!bonuses.CheckoutAdmitted(id),"owned_checkout_requires_reconciliation");state.CancelRequested=true;Save(id,state);approved.Remove(id);var offline=Offline.QuoteSnapshot(plan.QuoteId);if(offline!=null){if(!offline.Cancelled)Offline.Cancel(PosApi.OrderId(id));return;}
             string key="rc:"+plan.QuoteId;delivery.Add(id,key,"cancel",new RuleCancelRequest{Key=key,QuoteId=plan.QuoteId});if(wait)Need(delivery.Deliver(id,key).Reply != null,"previous_quote_cancel_pending");}
         /// <summary>
         /// Only a closed order with a stored plan is settled. Once settlement is queued, repeat
@@ -101,6 +101,6 @@ namespace ZenraLor.Loyalty {
         /// The offline flush runs even if recovery throws. Flush errors are logged by exception
         /// type only and are not rethrown.
         /// </summary>
-        public void RecoverAndFlush(){try{RecoverOrdersAndReturns();}finally{try{Offline.Flush();}catch(Exception e){Resto.Front.Api.PluginContext.Log.Warn("offline delivery: "+e.GetType().Name);}}}
+        public void RecoverAndFlush(){try{RecoverOrdersAndReturns();}finally{try{Offline.Flush();}catch(Exception e){PluginContext.Log.Warn("offline delivery: "+e.GetType().Name);}}}
     }
 }

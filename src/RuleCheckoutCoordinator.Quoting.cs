@@ -13,8 +13,8 @@ using ZenraLor.Loyalty.Core;
 namespace ZenraLor.Loyalty {
   internal sealed partial class RuleCheckoutCoordinator {
     /// <summary>
-    /// Reports whether a closed order still matches the plan saved when it was priced offline.
-    /// Returns false while the order is not closed; a closed order with no saved plan throws.
+    /// Checks a closed order against the plan saved when it was priced offline. Returns false
+    /// while the order is not closed; a missing or unmatched plan throws.
     /// </summary>
     internal bool ConfirmOfflineClosed(Guid id) {
       var order = PluginContext.Operations.TryGetOrderById(id);
@@ -42,11 +42,11 @@ namespace ZenraLor.Loyalty {
       // mixes files written for different accounts.
       if (File.Exists(terminal)) Need(File.ReadAllText(terminal)==identity, "rules_terminal_identity_changed");
       else Write(terminal, identity);
-      var coordination = PrivateStorage.DirectoryPath(Path.Combine(PrivateStorage.DirectoryPath(
+      var offlineWalletDirectory = PrivateStorage.DirectoryPath(Path.Combine(PrivateStorage.DirectoryPath(
         Path.Combine(PluginContext.Integration.GetConfigsDirectoryPath(), "offline-wallet"), true), host.ToString("N")), true);
       // The offline wallet lives under the configs directory, keyed by host group and identity,
       // apart from the outbox tree.
-      Offline = new OfflineWallet(bonuses.Quick, Path.Combine(coordination, identity), null);
+      Offline = new OfflineWallet(bonuses.Quick, Path.Combine(offlineWalletDirectory, identity), null);
       store = new RuleCheckoutLocalStore(outbox, host);
       delivery = new RuleCheckoutOutbox(outbox, host, PostDelivery);
       // An order whose transaction was started but neither settled nor cancelled before a restart
@@ -87,10 +87,10 @@ namespace ZenraLor.Loyalty {
     public LocalTelemetry ObserveLocalStatus() {
       lock (sync) {
         try {
-          var rules = Directory.EnumerateFiles(directory, "*.runtime")
+          var pendingQuotes = Directory.EnumerateFiles(directory, "*.runtime")
             .Count(p => Load(Guid.ParseExact(Path.GetFileNameWithoutExtension(p), "N")).Pending != null);
           var result = LocalTelemetry.Capture(bonuses.Outbox, delivery, managedReturns, CashJournal,
-            interruptedPayments.Count, rules, () => Subsets.All(), () => ItemReturns.All());
+            interruptedPayments.Count, pendingQuotes, () => Subsets.All(), () => ItemReturns.All());
           // The two owned bonus outboxes are independent. The existing backend
           // status endpoint reports one integer, so make the field cover both
           // without changing its JSON contract.
@@ -154,8 +154,8 @@ namespace ZenraLor.Loyalty {
           var prior = store.Load(order.Id)?.Plan;
           // The last planned bonus is reused, so reopening checkout keeps the cashier's earlier
           // choice; a new order starts at zero.
-          var plan2 = Prepare(order.Id, card, prior == null ? 0 : RuleDecimal.Read(prior.Basket.PlannedBonus, 2), os);
-          if (reserve) ReserveBeforePayments(plan2, card, os);
+          var prepared = Prepare(order.Id, card, prior == null ? 0 : RuleDecimal.Read(prior.Basket.PlannedBonus, 2), os);
+          if (reserve) ReserveBeforePayments(prepared, card, os);
           // Dropping the snapshot means the payment screen must be observed again before any
           // approval can hold.
           screenPayments.Remove(order.Id);
@@ -241,7 +241,7 @@ namespace ZenraLor.Loyalty {
     }
 
     RuleCheckoutPlan Prepare(Guid id, string card, decimal amount, IOperationService os) {
-      Need(!string.IsNullOrWhiteSpace(card) && card.Length <= ReturnTraceLimit, "rules_card_required");
+      Need(!string.IsNullOrWhiteSpace(card) && card.Length <= MaxCardLength, "rules_card_required");
       // Any requote withdraws the cashier's approval.
       approved.Remove(id);
       var state = Load(id); var adapter = Adapter(os);
@@ -256,7 +256,7 @@ namespace ZenraLor.Loyalty {
       // Same card, same bonus and no cancellation: the saved plan is reapplied or checked instead
       // of being quoted again.
       if (old != null && !state.CancelRequested && state.CardHash == Hash(card) && RuleDecimal.Read(old.Basket.PlannedBonus, 2) == amount) {
-        try { var ex = store.Load(id); store.SaveApplied(old, ex.Applied == null ? adapter.Apply(old.Baseline, old.QuoteId, old.Discounts, os.GetDefaultCredentials()) : adapter.VerifyPrepared(old, os.GetOrderById(id))); return old; }
+        try { var saved = store.Load(id); store.SaveApplied(old, saved.Applied == null ? adapter.Apply(old.Baseline, old.QuoteId, old.Discounts, os.GetDefaultCredentials()) : adapter.VerifyPrepared(old, os.GetOrderById(id))); return old; }
         catch (CheckoutAdapterException) {
           // When reapplying fails, a requote is allowed only on a new order with no payments.
           var order = os.GetOrderById(id); Need(order.Status == OrderStatus.New && order.Payments.Count() == 0, "return_to_order_before_requote");
@@ -264,8 +264,8 @@ namespace ZenraLor.Loyalty {
       }
       var current = os.GetOrderById(id);
       if (old != null && Offline.QuoteSnapshot(old.QuoteId)?.Cancelled == true) Offline.Warm(card);
-      var card2 = Offline.HasCard(card);
-      if (!card2) { var preview = bonuses.Api.IdentifyRules(card); Need(preview.RulesEngine == "wallet-rules-1" && preview.CurrentRevision > 0, "rules_publication_required"); }
+      var offlineCard = Offline.HasCard(card);
+      if (!offlineCard) { var preview = bonuses.Api.IdentifyRules(card); Need(preview.RulesEngine == "wallet-rules-1" && preview.CurrentRevision > 0, "rules_publication_required"); }
       Need(current.Status == OrderStatus.New && !current.Payments.Any(), "return_to_order_before_requote");
       Need(!state.SettlementQueued, "settled_order_cannot_requote");
       // The old quote is cancelled before the order is reset, so no two quotes hold points at
@@ -275,7 +275,7 @@ namespace ZenraLor.Loyalty {
       // Example: with a total of 500, 0 gives money_only, 500 gives bonuses_only and 200 gives
       // with_bonuses.
       var intent = amount == 0 ? "money_only" : amount == baseline.OrderTotal ? "bonuses_only" : "with_bonuses";
-      if (card2) {
+      if (offlineCard) {
         Offline.Warm(card);
         var basket = RuleCheckoutPlan.MakeBasket(baseline, amount, intent);
         var calculated = Offline.Reserve(card, basket);
@@ -325,10 +325,9 @@ namespace ZenraLor.Loyalty {
           var plan = Active(order.Id);
           // An approved quote lets every payment row through.
           if (approved.TryGetValue(order.Id, out var id) && id == plan.QuoteId) { permitted = true; return; }
-          // Admin may delete the client payment.  The retained ShowPayment
-          // context can then contain the payment type's enabled default tender
-          // as the only new payment row.  Accept exactly that checked PCT
-          // surface, but not an arbitrary scripted AddPayment on retained order.
+          // While MaterializePayments adds the selected tenders missing from the order, each row
+          // it adds passes when it matches its selected row and is new, not a prepayment and not
+          // a donation.
           if (preparingPayments?.Order == order.Id && preparingPayments.Quote == plan.QuoteId &&
               preparingPayments.Rows.TryGetValue(payment.Id, out var row) && row.Matches(payment) &&
               payment.Status == PaymentStatus.Init && !payment.IsPrepay && payment.DonationType == null) {

@@ -194,11 +194,11 @@ namespace ZenraLor.Loyalty
                 Need(payment != null && payment.PaymentType != null && !payment.IsDonation && !payment.IsPrepay &&
                     !Bonuses.IsOurs(payment.PaymentType) && RuleDecimal.Read(plan.Response.Quote.Body.BonusPlanned, 2) == 0, "past_return_payment_requires_reconciliation");
                 var settlement = plan.Settlement();
-                var request = evidence.Select(x => new Core.PastCashRefund.Line { Id = x.Id.ToString(),
+                var lines = evidence.Select(x => new PastCashRefund.Line { Id = x.Id.ToString(),
                     ProductId = x.ProductId?.ToString(), Quantity = x.Quantity, Money = x.AfterDiscount.Value }).ToArray();
                 // A non-cash tender is accepted only when the returned lines cover the full
                 // settlement.
-                Need(payment.PaymentType.Kind == PaymentTypeKind.Cash || PastCashRefund.IsFull(settlement, request),
+                Need(payment.PaymentType.Kind == PaymentTypeKind.Cash || PastCashRefund.IsFull(settlement, lines),
                     "past_return_partial_tender_requires_reconciliation");
                 var returned = managedReturns.Read(original.Value);
                 // A managed return for this order that did not end as "compensated" owns the
@@ -208,11 +208,11 @@ namespace ZenraLor.Loyalty
                 // Only refund steps already queued for this order are passed on, so the new entry
                 // can be worked out against what was sent before. SingleOrDefault throws if the
                 // outbox holds two journals for one order.
-                var settle = delivery.Inspect().SingleOrDefault(x => x.OrderId == original.Value);
-                var settlements = settle?.Steps.Where(x => x.Action == "refund").Select(
+                var journal = delivery.Inspect().SingleOrDefault(x => x.OrderId == original.Value);
+                var earlierRefunds = journal?.Steps.Where(x => x.Action == "refund").Select(
                     x => Json.Read<RuleRefundRequest>(x.Body)) ?? Enumerable.Empty<RuleRefundRequest>();
-                var destination = CashJournal.PastEvidence(settlement, storno.Value, request, payment.Sum, settlements.ToArray());
-                delivery.Add(original.Value, destination.Key, "refund", destination);
+                var refund = CashJournal.PastEvidence(settlement, storno.Value, lines, payment.Sum, earlierRefunds.ToArray());
+                delivery.Add(original.Value, refund.Key, "refund", refund);
             }
         }
         /// <summary>
@@ -230,7 +230,7 @@ namespace ZenraLor.Loyalty
         private RuleOrderState ServerState(Guid id, RuleCheckoutPlan plan)
         {
             // An offline sale takes precedence. Its server state is built locally, with the quote
-            // id as the transaction id and only completed refunds listed.
+            // id as the transaction record's id and only completed refunds listed.
             var sale = Offline.Sale(PosApi.OrderId(id));
             if (sale != null) {
                 var transaction = new RuleTransactionRecord { Id = sale.Calculation.Quote.Quote.Id, OrderId = PosApi.OrderId(id), QuoteId = plan.QuoteId, TransactionId = Load(id).TransactionId };
@@ -258,8 +258,7 @@ namespace ZenraLor.Loyalty
             }
             var raw = bonuses.Api.PostRaw(path, body); var reply = Json.Read<RuleMutationReply>(raw);
             RuleDecimal.Read(reply.Balance, 2);
-            var parts = path.Split('/');
-            var orderId = parts[2]; var action = parts[3];
+            var orderId = route[2]; var action = route[3];
             var transaction = action == "redeem" ? reply.Redemption
                 : action == "cancel" ? reply.Cancellation : reply.Settlement;
             if (action == "refund") {

@@ -27,6 +27,7 @@ namespace ZenraLor.Loyalty
         /// number.
         /// </summary>
         private const int ReturnTraceIdsLimit = 8;
+        private const int MaxCardLength = 100;
         private long returnTraceSequence;
         private readonly string returnTraceRun;
 
@@ -103,7 +104,7 @@ namespace ZenraLor.Loyalty
                     trace.Success = success;
                     trace.IsRefund = (task as BillTask)?.IsRefund;
                     trace.IsProductRefund = task?.IsProductRefund;
-                    trace.IsBuy = task == null ? (bool?)null : ChequeOperationKind.Buy(task);
+                    trace.IsBuy = task == null ? null : ChequeOperationKind.Buy(task);
                     trace.IsCancellation = (task as BillTask)?.IsCancellation;
                     trace.IsPaymentTypeFastReplacement = task?.IsPaymentTypeFastReplacement;
                     trace.PrepaymentSum = (task as BillTask)?.PrepaymentSum;
@@ -203,8 +204,8 @@ namespace ZenraLor.Loyalty
                 }
                 Need(!PendingSubset(id), "subset_requires_reconciliation");
                 Need(!HasItemReturn(id), "item_return_use_remaining_items");
-                // A previous selection is dropped before the checks, so a rejected selection never
-                // leaves an older one in force.
+                // A previous selection is dropped before the remaining checks, so a rejected
+                // selection never leaves an older one in force.
                 cashSelections.Remove(id);
                 var order = PluginContext.Operations.TryGetOrderById(id);
                 // An order that is missing or not closed is not a partial cash return of a closed
@@ -279,7 +280,7 @@ namespace ZenraLor.Loyalty
                 Need(operation == null || operation.Stage == "compensated", "managed_return_in_progress");
                 Dictionary<Guid, decimal> selected;
                 // With no stored selection, null is passed to the request builder.
-                if (!cashSelections.TryGetValue(id, out selected)) selected = null;
+                cashSelections.TryGetValue(id, out selected);
                 var request = NativeCashReturn.Build(task, pastOrderId, selected, plan.Settlement(), CashRefundHistory(id));
                 // The request is journaled before the cheque prints, keyed by cheque id, together
                 // with a fingerprint of the task, so the after-callback can confirm the same
