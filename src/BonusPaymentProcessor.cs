@@ -25,17 +25,17 @@ namespace ZenraLor.Loyalty
         private readonly Bonuses bonuses;
         public BonusPaymentProcessor(Bonuses bonuses) { this.bonuses = bonuses; }
 
-        public string PaymentSystemKey { get { return "zenralor_bonus"; } }
+        public string PaymentSystemKey { get { return Bonuses.PaymentSystemKey; } }
         public string PaymentSystemName { get { return "Бонусы ZenraLor"; } }
 
         public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer,
                                 IViewManager viewManager, IPaymentDataContext context)
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
-            // Orders handled by the rules processor need a card already on the order; the bonus is
-            // chosen through the rules first, then the order's card is stored as rollback data for
+            // Orders handled by the rules processor need a card already on the order and a bonus
+            // already chosen on the order screen; the order's card is stored as rollback data for
             // the later steps.
-            if (UseRules(order)) { RuleAction(() => bonuses.Rules.SelectedBonus(orderId)); var r = Bonuses.CardOf(order) ?? throw new PaymentActionFailedException("Сначала выберите карту и бонусы в заказе.", false); context.SetRollbackData(new CardRef { Code = r }); return; }
+            if (UseRules(order)) { RuleAction(() => bonuses.Rules.SelectedBonus(orderId)); var code = Bonuses.CardOf(order) ?? throw new PaymentActionFailedException("Сначала выберите карту и бонусы в заказе.", false); context.SetRollbackData(new CardRef { Code = code }); return; }
             // The card attached to the order wins; the cashier is asked only when the order has
             // none. An empty or blank answer cancels the payment instead of failing it.
             var card = Bonuses.CardOf(order) ?? Bonuses.AskCard(viewManager);
@@ -55,7 +55,7 @@ namespace ZenraLor.Loyalty
             {
                 // For rule-managed orders the payment sum is set to the bonus the rules selected,
                 // not to the balance from the service.
-                RuleAction(() => { var a = bonuses.Rules.SelectedBonus(order.Id); operations.ChangePaymentItemSum(a, 0, a, paymentItem, order, operations.GetDefaultCredentials()); });
+                RuleAction(() => { var bonus = bonuses.Rules.SelectedBonus(order.Id); operations.ChangePaymentItemSum(bonus, 0, bonus, paymentItem, order, operations.GetDefaultCredentials()); });
                 return;
             }
             viewManager.ChangeProgressBarMessage("ZenraLor: проверяем бонусы…");

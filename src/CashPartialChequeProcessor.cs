@@ -18,7 +18,7 @@ namespace ZenraLor.Loyalty
             var dir = System.IO.Path.Combine(Bonuses.OutboxDir(), "fiscal-witness");
             System.Action<string> warn = (message) => Resto.Front.Api.PluginContext.Log.Warn(message);
             // Without the rules coordinator the recorder gets no operation lookup.
-            witness = new FiscalWitnessRecorder(dir, warn, rules == null ? null : new System.Func<ChequeTask, System.Guid?, CorrectionDocumentType?>(rules.ReturnOperation));
+            witness = new FiscalWitnessRecorder(dir, warn, rules == null ? null : rules.ReturnOperation);
         }
 
         protected override void Before(ChequeTask task, ICashRegisterInfo device, CashRegisterChequeExtensions extensions, IViewManager vm)

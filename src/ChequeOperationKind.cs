@@ -12,7 +12,7 @@ namespace ZenraLor.Loyalty
         private const int OperationTag = 1054;
 
         public static bool? Buy(ChequeTask task,
-                                System.Nullable<Resto.Front.Api.Data.Device.Tasks.CorrectionDocumentType> provenOperation = default)
+                                CorrectionDocumentType? provenOperation = default)
         {
             // Only fiscal tag 1054 entries are taken into account; null entries are ignored.
             var tags = task.FiscalTags?
@@ -31,7 +31,7 @@ namespace ZenraLor.Loyalty
                 // A tag that contradicts an operation already known fails the check instead of
                 // overriding it.
                 Need(!provenOperation.HasValue ||
-                     provenOperation.GetValueOrDefault() == declaredOperation,
+                     provenOperation == declaredOperation,
                     "preview_cheque_operation_conflict");
                 provenOperation = declaredOperation;
             }
@@ -40,20 +40,20 @@ namespace ZenraLor.Loyalty
 
             // The refund flag must match the operation: both return kinds are refunds, the other
             // two are not.
-            Need((provenOperation.GetValueOrDefault() ==
+            Need((provenOperation ==
                     CorrectionDocumentType.IncomeReturn ||
-                 provenOperation.GetValueOrDefault() ==
+                 provenOperation ==
                     CorrectionDocumentType.OutgoReturn) == task.IsRefund,
                  "preview_cheque_operation_conflict");
             // True for Outgo and OutgoReturn, false for the income kinds.
-            return provenOperation.GetValueOrDefault() ==
+            return provenOperation ==
                     CorrectionDocumentType.Outgo ||
-                   provenOperation.GetValueOrDefault() ==
+                   provenOperation ==
                     CorrectionDocumentType.OutgoReturn;
         }
 
         public static string Fingerprint(ChequeTask task,
-                                         System.Nullable<Resto.Front.Api.Data.Device.Tasks.CorrectionDocumentType> provenOperation = default) =>
+                                         CorrectionDocumentType? provenOperation = default) =>
             Buy(task, provenOperation)?.ToString() ?? "unknown-operation";
 
         private static void Need(bool value, string reason)

@@ -101,11 +101,11 @@ namespace ZenraLor.Loyalty
                 Unproven("main_process_" + actual.GetType().Name + "_" + error);
                 return;
             }
-            var sdkName = typeof(PluginContext).Assembly.GetName();
+            var sdkName = sdk.GetName();
             // Substring below assumes this prefix. Without the check, a shorter name would throw
             // ArgumentOutOfRangeException.
             if (!sdkName.Name.StartsWith("Resto.Front.Api.", StringComparison.Ordinal)) throw new InvalidOperationException("connection_sdk_identity_unavailable");
-            if (!FrontHostContracts.MainExecutable(frontExecutable, sdkName.Name.Substring("Resto.Front.Api.".Length), sdkName.Version.ToString(4), SelfCheckIdentity.AssemblyHash(typeof(PluginContext).Assembly), sdkBinding)) { Unproven("main_contract_mismatch"); return; }
+            if (!FrontHostContracts.MainExecutable(frontExecutable, sdkName.Name.Substring("Resto.Front.Api.".Length), sdkName.Version.ToString(4), SelfCheckIdentity.AssemblyHash(sdk), sdkBinding)) { Unproven("main_contract_mismatch"); return; }
             string frontDirectory = PrivateStorage.DirectoryIdentity(Path.GetDirectoryName(frontExecutable));
             string config = PrivateStorage.DirectoryPath(configurationDirectory, false);
             string plugin = PrivateStorage.DirectoryIdentity(pluginDirectory);

@@ -25,7 +25,7 @@ namespace ZenraLor.Loyalty {
         }
         public void Before(ChequeTask task, Guid? device, Guid? pastOrder) {
             Capture(device, task?.Id, () => {
-                var evidence = Task(task, "before",
+                var evidence = EvidenceOf(task, "before",
                     operationProof?.Invoke(task, device));
                 Bind(evidence, pastOrder);
                 journal.Observe(Device(device), TaskId(task), evidence);
@@ -36,34 +36,34 @@ namespace ZenraLor.Loyalty {
                 var deviceId = Device(device); var taskId = TaskId(task);
                 var before = journal.Read(deviceId, taskId);
                 var operation = operationProof?.Invoke(task, device);
-                var evidence = Task(task, "after", operation);
+                var evidence = EvidenceOf(task, "after", operation);
                 // With no explicit operation, a refund may be re-rendered as a sell only if the
                 // before phase left exactly one clean, non-conflicting binding whose refund shape,
                 // order linkage and fingerprint match the task now being printed.
                 if (operation == null && task.IsRefund && task.Sales != null) {
-                    var canonical = task.Sales.All(
+                    var salesHaveProducts = task.Sales.All(
                         x => x != null && x.ProductId != Guid.Empty);
-                    if (canonical && before != null && before.BeforeCount > 0 &&
+                    if (salesHaveProducts && before != null && before.BeforeCount > 0 &&
                         before.Bindings.Count == 1 && !before.Conflict &&
                         !before.HasUnknown && !before.HistoryTruncated &&
                         !before.CountsSaturated) {
-                        var beneficiary = before.Bindings[0].Value;
-                        var rendered = Task(task, "after",
+                        var binding = before.Bindings[0].Value;
+                        var rendered = EvidenceOf(task, "after",
                             CorrectionDocumentType.Sell);
-                        // Require one unchanged nonzero-count beneficiary for the
+                        // Require one unchanged nonzero-count binding for the
                         // complete capture, then correlate its self-contained
                         // refund evidence with the task being printed.
-                        if (beneficiary.IsRefund &&
-                            beneficiary.OriginalOrderId.HasValue &&
-                            beneficiary.OriginalOrderId != Guid.Empty &&
-                            (beneficiary.ReturnOrderId ?? beneficiary.OriginalOrderId) == task.OrderId &&
-                            !beneficiary.CaptureIncomplete &&
-                            (beneficiary.CashRefundShape == true ||
-                                beneficiary.BankRefundShape == true) &&
-                            rendered.TaskOrderId == beneficiary.TaskOrderId &&
-                            rendered.IsRefund == beneficiary.IsRefund &&
-                            beneficiary.Fingerprint != null &&
-                            rendered.Fingerprint == beneficiary.Fingerprint) {
+                        if (binding.IsRefund &&
+                            binding.OriginalOrderId.HasValue &&
+                            binding.OriginalOrderId != Guid.Empty &&
+                            (binding.ReturnOrderId ?? binding.OriginalOrderId) == task.OrderId &&
+                            !binding.CaptureIncomplete &&
+                            (binding.CashRefundShape == true ||
+                                binding.BankRefundShape == true) &&
+                            rendered.TaskOrderId == binding.TaskOrderId &&
+                            rendered.IsRefund == binding.IsRefund &&
+                            binding.Fingerprint != null &&
+                            rendered.Fingerprint == binding.Fingerprint) {
                             evidence = rendered;
                         }
                     }
@@ -118,14 +118,14 @@ namespace ZenraLor.Loyalty {
             // stays null when both ids are the same.
             e.ReturnOrderId = e.IsRefund && e.OriginalOrderId.HasValue && e.TaskOrderId != Guid.Empty &&
                 e.OriginalOrderId != e.TaskOrderId ? e.TaskOrderId : (Guid?)null;
-            // The |= keeps an incomplete mark set earlier by Task.
+            // The |= keeps an incomplete mark set earlier by EvidenceOf.
             e.CaptureIncomplete |= e.TaskOrderId == Guid.Empty ||
                 (e.IsRefund && !e.OriginalOrderId.HasValue);
         }
         /// <summary>
         /// Throws when the task is null; Capture turns that into a log line.
         /// </summary>
-        private FiscalWitnessJournal.Evidence Task(ChequeTask task, string phase, CorrectionDocumentType? operation) {
+        private FiscalWitnessJournal.Evidence EvidenceOf(ChequeTask task, string phase, CorrectionDocumentType? operation) {
             if (task == null) throw new InvalidOperationException("fiscal_witness_task_missing");
             var e = new FiscalWitnessJournal.Evidence {
                 Phase = phase,
@@ -134,7 +134,7 @@ namespace ZenraLor.Loyalty {
                 CashPayment = task.CashPayment,
                 ResultSum = task.ResultSum
             };
-            // Keep every optional lookup inside this recorder diagnostic.
+            // A failed shape check only clears its flag; it never throws out of the recorder.
             try { NativeCashReturn.RequireCashTask(task, operation); e.CashRefundShape = true; }
             catch (Exception) { e.CashRefundShape = false; }
             try {
@@ -155,10 +155,10 @@ namespace ZenraLor.Loyalty {
             else {
                 // A refund that is not a buy operation takes the return fingerprint; a missing Buy
                 // answer counts as false.
-                var buy = task.IsRefund &&
+                var useReturnFingerprint = task.IsRefund &&
                     !ChequeOperationKind.Buy(task, operation).GetValueOrDefault();
                 e.Fingerprint = FiscalWitnessJournal.Digest(
-                    "fiscal-witness-v1|" + (buy
+                    "fiscal-witness-v1|" + (useReturnFingerprint
                         ? NativeCashReturn.ReturnFingerprint(task, operation)
                         : NativeCashReturn.Fingerprint(task, operation)) + "|" +
                     string.Join(";", task.CardPayments.Select(

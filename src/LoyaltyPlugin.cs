@@ -29,8 +29,8 @@ namespace ZenraLor.Loyalty
         public LoyaltyPlugin()
         {
             string directory = Path.GetDirectoryName(typeof(LoyaltyPlugin).Assembly.Location);
-            // A null config means startup could not be loaded. The constructor then returns with
-            // nothing registered, and the plugin stays inert until it is restarted.
+            // A null config means the terminal is not connected yet. Only the connect button has
+            // been added; the rest starts after connecting and a restart.
             Config config = ConnectionStartup.Load(directory, subscriptions);
 
             if (config == null)
@@ -64,7 +64,7 @@ namespace ZenraLor.Loyalty
             // The self-check runs at once, then every 15 seconds.
             this.subscriptions.Add(Observable.Timer(TimeSpan.Zero,
                 TimeSpan.FromSeconds(15), cashSelfCheck.Tick));
-            string frontVersion = typeof(LoyaltyPlugin).Assembly.GetName().Version.ToString();
+            string pluginVersion = typeof(LoyaltyPlugin).Assembly.GetName().Version.ToString();
             string lastReported = "";
             this.subscriptions.Add(Observable.Timer(TimeSpan.Zero, TimeSpan.FromMinutes(10), () => Safe(
                 delegate
@@ -77,17 +77,16 @@ namespace ZenraLor.Loyalty
                         PluginContext.Log.Warn("ZenraLor: " + problem);
                     lastReported = problem;
                     // This empty capture is the status sent when no rules engine is loaded.
-                    LocalTelemetry checkout = LocalTelemetry.Capture(
-                        runtime.Outbox, null, null, null, 0, 0, null, null);
+                    LocalTelemetry localStatus = LocalTelemetry.Capture(runtime.Outbox);
                     if (runtime.Rules != null)
-                        checkout = runtime.Rules.ObserveLocalStatus();
+                        localStatus = runtime.Rules.ObserveLocalStatus();
                     // The status reply updates which rules engine is published, once every 10
                     // minutes starting immediately. Any failure in this block is logged by Safe
                     // and retried on the next tick.
                     runtime.PublishedRulesEngine = runtime.Api.Status(problem,
-                        frontVersion, checkout).RulesEngine;
+                        pluginVersion, localStatus).RulesEngine;
                     runtimeSetup.Report();
-                    runtime.Rules?.ReportStatus(frontVersion);
+                    runtime.Rules?.ReportStatus(pluginVersion);
                 })));
 
             this.subscriptions.Add(notifications.OrderChanged.Subscribe(Safe<EntityChangedEventArgs<IOrder>>(
@@ -175,18 +174,18 @@ namespace ZenraLor.Loyalty
                         IReadOnlyCollection<IOrderModifierItem>, IDeletionMethod, IUser,
                         IViewManager> x)
                 {
-                    runtime.Rules.PreviewBeforeDeletion(x.Item1);
+                    runtime.Rules.BeforeDeletion(x.Item1);
                 }));
                 this.subscriptions.Add(notifications.BeforeDeleteNonPrintedItems.Subscribe(delegate(
                     ValueTuple<IOrder, IReadOnlyCollection<IOrderRootItem>,
                         IReadOnlyCollection<IOrderModifierItem>, IUser, IViewManager> x)
                 {
-                    runtime.Rules.PreviewBeforeDeletion(x.Item1);
+                    runtime.Rules.BeforeDeletion(x.Item1);
                 }));
                 this.subscriptions.Add(notifications.BeforeDeleteOrder.Subscribe(delegate(
                     ValueTuple<IOrder, IUser, IViewManager> x)
                 {
-                    runtime.Rules.PreviewBeforeDeletion(x.Item1);
+                    runtime.Rules.BeforeDeletion(x.Item1);
                 }));
                 this.subscriptions.Add(notifications.PartialOrderItemsRemovalTypeSelected.Subscribe(delegate(
                     ValueTuple<IOrder, IReadOnlyCollection<ValueTuple<Guid, decimal>>, IRemovalType, IUser,

@@ -27,8 +27,7 @@ namespace ZenraLor.Loyalty
         public static string Fingerprint(ChequeTask task,
             CorrectionDocumentType? provenOperation = null)
         {
-            var separator = '|'.ToString(CultureInfo.InvariantCulture);
-            return string.Join(separator, new[]
+            return string.Join("|", new[]
             {
                 task.Id.ToString(),
                 task.OrderId.ToString(),
@@ -63,8 +62,7 @@ namespace ZenraLor.Loyalty
         public static string ReturnFingerprint(ChequeTask task,
             CorrectionDocumentType? provenOperation = null)
         {
-            var separator = '|'.ToString(CultureInfo.InvariantCulture);
-            return string.Join(separator, new[]
+            return string.Join("|", new[]
             {
                 "native-return-task-v2",
                 task.Id.ToString(), task.OrderId.ToString(),

@@ -74,12 +74,12 @@ internal static void ExecuteCandidate(IOperationService operations, ZenraLor.Loy
 	// or credit kind for bank returns, otherwise cash.
 	var tender = operations.GetPaymentTypesToStornoPastOrderItems().Single(x => x.Id == record.PaymentType && (external ? Bonuses.IsOurs(x) && x.FiscalizeAsDiscount && !x.ProcessAsDiscount : bank ? x.Kind == PaymentTypeKind.Card || x.Kind == PaymentTypeKind.CreditAccount || x.Kind == PaymentTypeKind.CreditCard : x.Kind == PaymentTypeKind.Cash));
 	// Only a removal type that writes nothing off is accepted.
-	var woff = operations.GetRemovalTypesToStornoPastOrderItems().Single(x => x.Id == record.RemovalType && x.WriteoffType == WriteoffType.None);
+	var removalType = operations.GetRemovalTypesToStornoPastOrderItems().Single(x => x.Id == record.RemovalType && x.WriteoffType == WriteoffType.None);
 	var taxation = operations.GetTaxationSystemsToStornoPastOrderItems().ToArray();
 	// With no taxation system offered, null is passed; with more than one, the choice would be
 	// ambiguous, so the return stops.
 	Need(taxation.Length <= 1, "original_return_taxation_ambiguous");
-	operations.StornoPastOrder(source, tender, woff, source.RestaurantSection, source.OrderType, operations.GetDefaultCredentials(), null, taxation.Length == 1 ? taxation[0] : (TaxationSystem?)null, null);
+	operations.StornoPastOrder(source, tender, removalType, source.RestaurantSection, source.OrderType, operations.GetDefaultCredentials(), null, taxation.Length == 1 ? taxation[0] : (TaxationSystem?)null, null);
 }
 static void Need(bool ready, string code) { if (!ready) throw new InvalidOperationException(code); }
 }

@@ -7,7 +7,8 @@ using ZenraLor.Loyalty.Core;
 using Resto.Front.Api.Data.Device.Tasks;
 
 namespace ZenraLor.Loyalty {
-    /// <summary>Provides one unapproved owned-item return direction per settlement.</summary>
+    /// <summary>Records one claim per owned-item return attempt that its cheque is a return, and
+    /// later confirms that cheque's operation from the claim.</summary>
     internal sealed class PreviewReturnPolicy {
         /// <summary>
         /// One lock for every instance in the process; the claims.lock file below keeps other

@@ -9,11 +9,9 @@ using Resto.Front.Api.Data.Orders;
 namespace ZenraLor.Loyalty
 {
     /// <summary>
-    /// Read-only trace that captures the host's TYPED return selection at its own
-    /// removal boundary and its independent past-order lookup, so the real
-    /// serializer and lookup contract can be read before the attribution assumption
-    /// is committed. Raw values are this operator's own bounded data;
-    /// nothing is inferred or substituted and there is no fallback behavior.
+    /// Read-only trace that logs the return selection the host passes to the removal callback
+    /// and the past order its id resolves to. Lists are bounded; nothing is inferred or
+    /// substituted and there is no fallback behavior.
     /// </summary>
     internal static class ReturnSelectionTrace
     {

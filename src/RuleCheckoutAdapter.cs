@@ -114,7 +114,7 @@ namespace ZenraLor.Loyalty
                 session.AddFlexibleSumDiscount(sum, type, order);
                 // Lines are passed in ascending id order so the same quote always produces the
                 // same request, whatever order the caller's dictionary enumerates in.
-                session.ChangeSelectiveDiscount(map.OrderBy(x => x.Key).Select(x => new ValueTuple<Guid, decimal>(x.Key, x.Value)).ToList(), order, type);
+                session.ChangeSelectiveDiscount(map.OrderBy(x => x.Key).Select(x => (x.Key, x.Value)).ToList(), order, type);
             }
             // The marker records the baseline fingerprint, the quote id and the per-line map
             // together. It therefore matches only this exact quote on this exact basket.
@@ -188,7 +188,7 @@ namespace ZenraLor.Loyalty
             IReadOnlyList<IPaymentItem> verified;
             try
             {
-                verified = RuleTenderProof.VerifySdk(payments, closed, ZenraLor.Loyalty.Core.RuleDecimal.Read(body.BonusPlanned, 2), ZenraLor.Loyalty.Core.RuleDecimal.Read(body.MoneyPlanned, 2), Bonuses.IsOurs);
+                verified = RuleTenderProof.VerifySdk(payments, closed, RuleDecimal.Read(body.BonusPlanned, 2), RuleDecimal.Read(body.MoneyPlanned, 2), Bonuses.IsOurs);
             }
             catch (InvalidOperationException error)
             {
@@ -214,9 +214,9 @@ namespace ZenraLor.Loyalty
             // equal the quote exactly. Otherwise no line may carry a payment discount at all.
             if (verified.Any(p => p.Type.ProcessAsDiscount || p.IsProcessedAsDiscount))
             {
-                foreach (ZenraLor.Loyalty.Core.RuleQuotedLine line in body.Lines)
+                foreach (RuleQuotedLine line in body.Lines)
                 {
-                    Require(actual[Guid.Parse(line.LineId)] == ZenraLor.Loyalty.Core.RuleDecimal.Read(line.BonusPlanned, 2), "bonus_discount_allocation_differs_from_quote");
+                    Require(actual[Guid.Parse(line.LineId)] == RuleDecimal.Read(line.BonusPlanned, 2), "bonus_discount_allocation_differs_from_quote");
                 }
             }
             else
@@ -309,9 +309,9 @@ namespace ZenraLor.Loyalty
             Require(allowBonusPaymentDiscounts || !order.PaymentDiscounts.Any(), "payment_discounts_already_present");
             // Discount types are sorted before hashing, so the order the till lists them in does
             // not change the fingerprint.
-            string own = string.Join("|", order.Discounts.Where(d => d.DiscountType.Id != discountTypeId && (!allowBonusPaymentDiscounts || d.DiscountPaymentItem == null || !Bonuses.IsOurs(d.DiscountPaymentItem.Type))).Select(d => d.DiscountType.Id.ToString("N")).OrderBy(x => x));
-            string applied = string.Join("|", order.AppliedDiscounts.Where(d => d.Discount.DiscountType.Id != discountTypeId && (!allowBonusPaymentDiscounts || d.Discount.DiscountPaymentItem == null || !Bonuses.IsOurs(d.Discount.DiscountPaymentItem.Type))).Select(d => d.Discount.DiscountType.Id.ToString("N") + ":" + Number(d.DiscountSum) + ":" + MapHash(d.DiscountSumByOrderItemId)).OrderBy(x => x));
-            return Hash(own + "/" + applied);
+            string foreignTypes = string.Join("|", order.Discounts.Where(d => d.DiscountType.Id != discountTypeId && (!allowBonusPaymentDiscounts || d.DiscountPaymentItem == null || !Bonuses.IsOurs(d.DiscountPaymentItem.Type))).Select(d => d.DiscountType.Id.ToString("N")).OrderBy(x => x));
+            string foreignApplied = string.Join("|", order.AppliedDiscounts.Where(d => d.Discount.DiscountType.Id != discountTypeId && (!allowBonusPaymentDiscounts || d.Discount.DiscountPaymentItem == null || !Bonuses.IsOurs(d.Discount.DiscountPaymentItem.Type))).Select(d => d.Discount.DiscountType.Id.ToString("N") + ":" + Number(d.DiscountSum) + ":" + MapHash(d.DiscountSumByOrderItemId)).OrderBy(x => x));
+            return Hash(foreignTypes + "/" + foreignApplied);
         }
 
         private List<Line> ReadLines(IOrder order)

@@ -150,7 +150,7 @@ namespace ZenraLor.Loyalty
             var candidate = clone != null && clone.Value != Guid.Empty
                 ? System.Linq.Enumerable.SingleOrDefault(records, delegate(
                     ZenraLor.Loyalty.Core.OwnedItemReturn.Record r)
-                { var user = r.Observed; return user == null ? clone == null : user.Order == clone; }) : null;
+                { var snapshot = r.Observed; return snapshot == null ? clone == null : snapshot.Order == clone; }) : null;
             // The clone order is already tied to a record for a different original order, so the
             // event contradicts stored state. A record that is not yet completed is flagged and
             // rejected, a completed one is left as it is, and both cases throw.
@@ -173,7 +173,7 @@ namespace ZenraLor.Loyalty
             // rather than written again.
             var completed = System.Linq.Enumerable.SingleOrDefault(predecessors,
                 delegate(ZenraLor.Loyalty.Core.OwnedItemReturn.Record x)
-                { var user = x.Observed; return x.Stage == "completed" && (user == null ? clone == null : user.Order == clone); });
+                { var snapshot = x.Observed; return x.Stage == "completed" && (snapshot == null ? clone == null : snapshot.Order == clone); });
             // Otherwise exactly one predecessor must be in the "invoking" stage. SingleOrDefault
             // throws if there are several.
             var record = completed != null ? completed : System.Linq.Enumerable.SingleOrDefault(

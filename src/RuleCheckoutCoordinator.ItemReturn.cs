@@ -137,8 +137,8 @@ namespace ZenraLor.Loyalty
             Need(operations.GetTaxationSystemsToStornoPastOrderItems()
                     .Count() <= 1, "item_return_taxation_ambiguous");
 
-            // Fiscal witnesses are read before preparing, so later recovery can compare against
-            // the current witness journal.
+            // The witness journal is read before preparing, so a full or unreadable journal stops
+            // the return before its recovery would depend on reading it.
             if (!external)
             {
                 ReturnWitnesses.ReadAll();

@@ -103,7 +103,7 @@ namespace ZenraLor.Loyalty
                     var snapshot = ClosedSnapshot(order.Id);
                     Adapter(operations).VerifyClosedOrder(snapshot, order);
                     var payments = ReturnPayments(order);
-                    var primarySum = payments.Primary;
+                    var primary = payments.Primary;
                     var hadBonus = payments.Bonus != null;
                     var committed = ServerState(order.Id, snapshot);
                     Need(committed.State == "settled" && committed.Settlement != null,
@@ -112,7 +112,7 @@ namespace ZenraLor.Loyalty
                     // With a bonus payment, the stored state must point to the same primary
                     // payment and hold a front transaction id. The callback later compares against
                     // these values.
-                    Need(!hadBonus || (state.PaymentId == primarySum.Id && state.FrontTransactionId != null),
+                    Need(!hadBonus || (state.PaymentId == primary.Id && state.FrontTransactionId != null),
                         "return_original_transaction_missing");
                     if (record == null)
                     {
@@ -124,7 +124,7 @@ namespace ZenraLor.Loyalty
                             Key = "mrp:" + attempt, AttemptId = attempt,
                             SettlementId = committed.Settlement.Id,
                             TransactionId = committed.Settlement.TransactionId,
-                            PaymentTypeId = primarySum.TypeId.ToString(),
+                            PaymentTypeId = primary.TypeId.ToString(),
                             FrontTransactionId = hadBonus ? Guid.Parse(state.FrontTransactionId).ToString() : null,
                             Tender = payments.Tender,
                             CashPaymentTypeId = payments.MixedCashType,
@@ -164,7 +164,7 @@ namespace ZenraLor.Loyalty
                     bankResult = null;
                     // The cheque binding exists only for bank tenders, keyed by order and the
                     // prepared device id.
-                    bankBinding = prepared.Bank == null ? null : new Core.BankChequeBinding(selected.Id, Guid.Parse(prepared.Bank.DeviceId));
+                    bankBinding = prepared.Bank == null ? null : new BankChequeBinding(selected.Id, Guid.Parse(prepared.Bank.DeviceId));
                     returnCallbackAborted = false;
                     returnCallbackSucceeded = false;
                 }
@@ -401,7 +401,7 @@ namespace ZenraLor.Loyalty
             Subsets.Bind(record.Id, record.Order, task.Id.Value, task.OrderId);
             CashJournal.Begin(record.Order, task.Id.Value, device,
                 NativeCashReturn.ReturnFingerprint(task), refund,
-                new Guid?(task.OrderId));
+                task.OrderId);
             return true;
         }
 
@@ -436,7 +436,7 @@ namespace ZenraLor.Loyalty
             }
         }
 
-        public void PreviewBeforeDeletion(IOrder order)
+        public void BeforeDeletion(IOrder order)
         {
             if (Owns(order.Id)) BlockConcurrentReturn(order.Id);
         }

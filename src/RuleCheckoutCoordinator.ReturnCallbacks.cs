@@ -14,14 +14,14 @@ namespace ZenraLor.Loyalty
     {
         private bool BeforeOwnedItemCheque(Device.Tasks.ChequeTask task, Guid device, Guid? original)
         {
-            // An external item return must never produce a fiscal cheque; the order is recorded as
-            // a failed observation and rejected before the throw, so the durable record reflects
-            // the failure even though the cheque is aborted.
+            // An external item return must never produce a fiscal cheque; its return record is
+            // recorded as a failed observation and rejected before the throw, so the durable record
+            // reflects the failure even though the cheque is aborted.
             if (invokingExternalItems.HasValue)
             {
-                var externalOrder = invokingExternalItems.Value;
-                externalObservationFailures.Add(externalOrder);
-                ItemReturns.RejectExternalObservation(externalOrder);
+                var externalReturnId = invokingExternalItems.Value;
+                externalObservationFailures.Add(externalReturnId);
+                ItemReturns.RejectExternalObservation(externalReturnId);
                 throw new CheckoutAdapterException("item_return_external_fiscal_task_unexpected");
             }
 
@@ -86,11 +86,9 @@ namespace ZenraLor.Loyalty
                     info.StornoOrderInfo.OrderId != Guid.Empty &&
                     info.StornoOrderInfo.OrderId != original,
                 "item_return_original_binding_required");
-            // The null-forgiving operator is sound here because a missing original already
-            // returned false above.
-            var records = ItemReturns.All().Where(r => r.Order == original!.Value).ToArray();
-            // Ongoing Invoice.ReturnSale may have already assigned its frontId to the
-            // durable record, therefore Proof alone is not evidence of an unrelated clone.
+            var records = ItemReturns.All().Where(r => r.Order == original.Value).ToArray();
+            // A return still invoking may already have written this clone's id into its proof, so
+            // either an invoking record or a proof naming this clone accounts for it.
             Need(
                 records.SingleOrDefault(r => r.Stage == "invoking") != null ||
                 records.Any(r => r.Proof?.FrontOrderId == info.StornoOrderInfo.OrderId.ToString()),
@@ -199,13 +197,13 @@ namespace ZenraLor.Loyalty
                     context = ItemReturnContext(id);
                     // The latest refund's cumulative lines give the quantity already returned per
                     // line; with no refund nothing has been returned.
-                    var rule = context.State.Refunds.LastOrDefault()?.Body.Cumulative;
+                    var cumulative = context.State.Refunds.LastOrDefault()?.Body.Cumulative;
                     quantities = new Dictionary<string, decimal>();
                     var selectedAny = false;
                     foreach (var row in context.Plan.Settlement().Lines)
                     {
-                        var returned = rule == null ? decimal.Zero :
-                            RuleDecimal.Read(rule.Lines.Single(x => x.LineId == row.LineId).ReturnedQuantity, 3);
+                        var returned = cumulative == null ? decimal.Zero :
+                            RuleDecimal.Read(cumulative.Lines.Single(x => x.LineId == row.LineId).ReturnedQuantity, 3);
                         // Example: planned 3, already returned 1 gives remaining 2; entering 2
                         // stores cumulative 3, because quantities are cumulative, not increments.
                         var remaining = RuleDecimal.Read(row.Quantity, 3) - returned;

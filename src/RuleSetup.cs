@@ -72,7 +72,7 @@ internal sealed class RuleSetup {
                     current.RulesDiscountTypeId, out var configuredDiscount)) {
                     try {
                         var discount = new RuleCheckoutAdapter(
-                            PluginContext.Operations, configuredDiscount, null)
+                            PluginContext.Operations, configuredDiscount)
                             .ValidateDiscountType();
                         // The same name rule as Supported: empty or longer than 200 characters is
                         // reported as a problem, not sent.
@@ -123,7 +123,7 @@ internal sealed class RuleSetup {
         try {
             // Once saved, the dialog only repeats the restart message until iikoFront restarts.
             if (requiresReload) {
-                Reload(view);
+                ShowReload(view);
                 return;
             }
             var problem = Bonuses.SetupProblem();
@@ -164,16 +164,16 @@ internal sealed class RuleSetup {
                 "перезапуск iikoFront.", "Сохранить", "Отмена")) return;
             // Checked again after the prompts because the discount could have changed while the
             // popups were open.
-            new RuleCheckoutAdapter(PluginContext.Operations, chosen.Id, null).ValidateDiscountType();
+            new RuleCheckoutAdapter(PluginContext.Operations, chosen.Id).ValidateDiscountType();
             // Changing the checkout contract must be the last local change: an
             // outbox failure while replacing the roster should not strand a
             // configuration the shift has not approved.
-            var activation = bonuses.Rules?.ObserveLocalStatus()
-                ?? Core.LocalTelemetry.Capture(bonuses.Outbox, null, null, null, 0, 0, null, null);
+            var localStatus = bonuses.Rules?.ObserveLocalStatus()
+                ?? Core.LocalTelemetry.Capture(bonuses.Outbox);
             // Saving is refused while any delivery is pending or unknown, or status cannot be
             // read.
-            if (!activation.Available || activation.LegacyPending != 0 ||
-                activation.RulesPending != 0 || activation.OwnedUnknown != 0) {
+            if (!localStatus.Available || localStatus.LegacyPending != 0 ||
+                localStatus.RulesPending != 0 || localStatus.OwnedUnknown != 0) {
                 view.ShowErrorPopup(
                     "Сначала завершите доставку и проверку операций ZenraLor. Настройки не изменены.");
                 return;
@@ -185,7 +185,7 @@ internal sealed class RuleSetup {
             // for the new one.
             pendingId = null;
             pendingBody = null;
-            Reload(view);
+            ShowReload(view);
         } catch (Exception exception) {
             PluginContext.Log.Warn("ZenraLor setup: " + exception.GetType().Name);
             view.ShowErrorPopup(
@@ -207,7 +207,7 @@ internal sealed class RuleSetup {
         if (type == null || string.IsNullOrWhiteSpace(type.Name) ||
             type.Name.Length > 200) return false;
         try {
-            new RuleCheckoutAdapter(PluginContext.Operations, type.Id, null)
+            new RuleCheckoutAdapter(PluginContext.Operations, type.Id)
                 .ValidateDiscountType();
             return true;
         } catch (CheckoutAdapterException) {
@@ -215,7 +215,7 @@ internal sealed class RuleSetup {
         }
     }
 
-    private static void Reload(IViewManager view) {
+    private static void ShowReload(IViewManager view) {
         view.ShowOkPopup(Caption,
             "Настройка сохранена. Перезапустите iikoFront, затем в кабинете ZenraLor " +
             "обновите список касс и сохраните настройки точки.");

@@ -83,8 +83,7 @@ internal static class RuleTenderProof {
 }
 
 /// <summary>
-/// Separates translation from the compiled SDK contract for real front
-/// integration tests. The production branch stays on the deployed release.
+/// Wrappers over the SDK members that the checkout checks read.
 /// </summary>
 internal static class SdkCompatibility {
     public static Guid HostIdentity(IOperationService operations) {

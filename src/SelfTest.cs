@@ -12,7 +12,7 @@ using Resto.Front.Api.UI;
 namespace ZenraLor.Loyalty
 {
     /// <summary>
-    /// Runs the plugin self-check from the plugins menu or when a flag file appears in the storage
+    /// Runs the plugin self-check from the plugins menu or when a flag file appears in the plugin
     /// directory, and offers a read-only return-identity probe on the closed-order screen.
     /// </summary>
     internal sealed class SelfTest : IDisposable
