@@ -75,10 +75,10 @@ namespace ZenraLor.Loyalty.Core
         public RuleRefundRequest PastEvidence(RuleSettlementInput sale, Guid source,
             PastCashRefund.Line[] items, decimal payment, RuleRefundRequest[] history)
         {
-            var slot = ReadAll().Where(x => x.Order.ToString("N") == sale.OrderId).ToArray();
+            var orderRecords = ReadAll().Where(x => x.Order.ToString("N") == sale.OrderId).ToArray();
             // A native-order record means the refund was already evidenced by a cheque; its saved
             // request is replayed and must serialize identically.
-            var native = slot.SingleOrDefault(x => x.NativeOrder == source && x.NativeOrder != x.Order);
+            var native = orderRecords.SingleOrDefault(x => x.NativeOrder == source && x.NativeOrder != x.Order);
             if (native != null)
             {
                 if (native.Stage != "confirmed" && native.Stage != "queued")
@@ -89,7 +89,7 @@ namespace ZenraLor.Loyalty.Core
                 if (Json.Write(replayed) != native.Request) throw new InvalidOperationException("cash_return_evidence_conflict");
                 return saved;
             }
-            if (slot.Any(x => x.Stage != "queued")) throw new InvalidOperationException("cash_return_requires_reconciliation");
+            if (orderRecords.Any(x => x.Stage != "queued")) throw new InvalidOperationException("cash_return_requires_reconciliation");
             return PastCashRefund.Build(sale, source, items, payment, history, "past");
         }
         public Record Confirm(Guid task, Guid device, string fingerprint, bool success)

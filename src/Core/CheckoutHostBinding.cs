@@ -68,14 +68,14 @@ namespace ZenraLor.Loyalty.Core
                 var bindingPath = Path.Combine(storage, "host.binding");
                 var binding = "1\n" + group.ToString("N") + '\n' + (databaseAvailable
                     ? native.ToString("N") : "group-only") + '\n' + terminalIdentity;
-                var next = PrivateStorage.Read(bindingPath);
-                if (next != null)
+                var stored = PrivateStorage.Read(bindingPath);
+                if (stored != null)
                 {
-                    var old = Encoding.UTF8.GetString(next);
-                    var previous = "1\n" + group.ToString("N") + "\ngroup-only\n" + terminalIdentity;
+                    var old = Encoding.UTF8.GetString(stored);
+                    var groupOnly = "1\n" + group.ToString("N") + "\ngroup-only\n" + terminalIdentity;
                     // The only change allowed is an upgrade from a group-only binding to one with
                     // the native ID once the database is available.
-                    Need(old == binding || databaseAvailable && old == previous, "rules_host_binding_changed");
+                    Need(old == binding || databaseAvailable && old == groupOnly, "rules_host_binding_changed");
                     if (old != binding) PrivateStorage.AtomicWrite(bindingPath, Encoding.UTF8.GetBytes(binding), true);
                 }
                 else PrivateStorage.AtomicWrite(bindingPath, Encoding.UTF8.GetBytes(binding), false);

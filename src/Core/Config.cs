@@ -453,8 +453,9 @@ namespace ZenraLor.Loyalty.Core
             }
         }
 
-        // Accepts a rename only when the previous directory is gone and both the data and the
-        // plugin directories sit under the front's Plugins folder with matching known names.
+        // Accepts a rename only when the previous data directory is gone, both data directories
+        // share a parent, both plugin directories sit in the front's Plugins folder, and each data
+        // directory has the known name of its plugin directory.
         internal static bool IsVendorRename(string previous, string current, string previousPlugin,
             string currentPlugin, string front)
         {

@@ -237,11 +237,11 @@ namespace ZenraLor.Loyalty.Core
                 {
                     document.Load(reader);
                 }
-                XmlElement[] root = document.DocumentElement.ChildNodes.OfType<XmlElement>().ToArray();
+                XmlElement[] fields = document.DocumentElement.ChildNodes.OfType<XmlElement>().ToArray();
                 // Single throws on a missing or duplicated key, and that is reported as
                 // connection_response_invalid.
-                XmlElement terminalValue = root.Single(x => x.Name == "terminal_id");
-                XmlElement configValue = root.Single(x => x.Name == "config");
+                XmlElement terminalValue = fields.Single(x => x.Name == "terminal_id");
+                XmlElement configValue = fields.Single(x => x.Name == "config");
                 if (terminalValue.GetAttribute("type") != "string"
                     || !Guid.TryParse(terminalValue.InnerText, out Guid terminal)
                     || terminal == Guid.Empty

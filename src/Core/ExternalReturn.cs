@@ -56,8 +56,8 @@ namespace ZenraLor.Loyalty.Core
         public bool NormalReturn;
 
         /// <summary>
-        /// Kind defaults to this fixed tag, so a deserialised object without the field keeps the
-        /// default only if the serializer does not reset it.
+        /// Kind is set to this fixed tag when the object is built in code. The serializer runs no
+        /// initialisers, so a deserialised object without the field reads back null.
         /// </summary>
         [DataMember(Name = "kind")]
         public string Kind = "owned_subset_after_external_return";

@@ -68,7 +68,7 @@ namespace ZenraLor.Loyalty.Core {
         }
         public Record Observe(System.Guid device, System.Guid task, Evidence evidence) {
             // Every field is validated before any lock or write. Document fields must be 1 to 32
-            // ASCII digits or null, and null counts must stay non-negative.
+            // ASCII digits or null, and Session and SaleNumber must be null or non-negative.
             if (evidence == null || (evidence.Phase != "before" && evidence.Phase != "after") || evidence.Fingerprint != null
                 && (evidence.Fingerprint.Length != 64 || evidence.Fingerprint.Any(c => !System.Uri.IsHexDigit(c))) || !Safe(evidence.DocumentNumber) || !Safe(evidence.DocumentSign) || !Safe(evidence.FnSerialNumber)
                 || evidence.Session < 0 || evidence.SaleNumber < 0 || evidence.ResultKind != null && evidence.ResultKind != "cash_register" && evidence.ResultKind != "ok_result"
@@ -151,7 +151,7 @@ namespace ZenraLor.Loyalty.Core {
         }
         /// <summary>
         /// Returns lowercase hex of SHA-256, 64 characters long, which is the fingerprint format
-        /// both files accept.
+        /// Observe accepts.
         /// </summary>
         public static string Digest(string text) { using (var h = SHA256.Create()) return System.BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant(); }
     }

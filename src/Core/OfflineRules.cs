@@ -24,7 +24,7 @@ namespace ZenraLor.Loyalty.Core
         /// largest-remainder method. Weights are scaled by 1000 and truncated, so weights are read
         /// to three decimals. Non-positive weights get 0. Leftover cents go to the largest
         /// remainders, with ties broken by ordinal key. Example: 0.10 over weights {a:1, b:2}
-        /// floors to a=0.03 and b=0.06. The remainders are 100 and 200, so the spare cent goes to
+        /// floors to a=0.03 and b=0.06. The remainders are 1000 and 2000, so the spare cent goes to
         /// b, giving 0.03 and 0.07.
         /// </summary>
         internal static Dictionary<string, decimal> Allocate(decimal total, IDictionary<string, decimal> weights) {
@@ -146,8 +146,8 @@ namespace ZenraLor.Loyalty.Core
             var raw = new List<Candidate>(); var earnRaw = new List<Candidate>();
             var bonusBase = basket.PaymentMode == "bonuses_only" ? orderTotal : plannedBonus;
             // This decides up front whether earning is suppressed by bonus payment. It is checked
-            // again after discounts, through payable.
-            var redeemed = bonusBase > 0 && (orderTotal == bonusBase ? S(rules, "fully_paid_with_bonuses") == "no_earn" : !B(rules, "earn_with_redemption"));
+            // again after discounts, through earnSuppressed.
+            var earnSuppressedBeforeDiscount = bonusBase > 0 && (orderTotal == bonusBase ? S(rules, "fully_paid_with_bonuses") == "no_earn" : !B(rules, "earn_with_redemption"));
             var ruleItems = A(rules, "rules");
             for (int r = 0; r < ruleItems.Length; r++) {
                 var rule = ruleItems[r]; if (!B(rule, "enabled")) continue;
@@ -171,7 +171,7 @@ namespace ZenraLor.Loyalty.Core
                     var candidate = new Candidate { Rule = r, Index = e, Family = family, Effect = effect, Targets = targets.Select(x => x.Id).ToArray() };
                     // Earning candidates are always kept for recalculation after discounts. Their
                     // amounts here are computed only when earning is not suppressed.
-                    if (family == "earn") earnRaw.Add(candidate); if (family == "earn" && redeemed) continue;
+                    if (family == "earn") earnRaw.Add(candidate); if (family == "earn" && earnSuppressedBeforeDiscount) continue;
                     candidate.Amounts = Effect(effect, targets, rules); raw.Add(candidate);
                 }
             }
@@ -189,11 +189,11 @@ namespace ZenraLor.Loyalty.Core
             }
             // The total redemption may not push cash below minimum_cash.
             Cap(redeemCandidates, Math.Max(0, orderTotal - discounts.Values.Sum() - D(rules, "minimum_cash")));
-            var redeem = Totals(lines, redeemCandidates); var discounted = redeem.Values.Sum();
+            var redeem = Totals(lines, redeemCandidates); var redeemLimit = redeem.Values.Sum();
             var net = orderTotal - discounts.Values.Sum(); var money = net - plannedBonus;
             // The requested bonus must fit within the redemption limit and within the discounted
             // total.
-            if (plannedBonus > discounted || money < 0) throw new InvalidOperationException("planned_bonus_exceeds_quote_limit");
+            if (plannedBonus > redeemLimit || money < 0) throw new InvalidOperationException("planned_bonus_exceeds_quote_limit");
             // The mode is re-derived from the post-discount amounts. A discount that turns a
             // with_bonuses order into a bonus-only order is rejected.
             if (basket.PaymentMode != (plannedBonus == 0 ? "money_only" : money == 0 ? "bonuses_only" : "with_bonuses")) throw new InvalidOperationException("payment_mode_changed_after_discount");
@@ -205,9 +205,9 @@ namespace ZenraLor.Loyalty.Core
             // Earning is recalculated on the quoted amounts after discount. Lines discounted to
             // zero drop out.
             lines = lines.Select(x => new Line { Id = x.Id, Product = x.Product, Categories = x.Categories, Quantity = x.Quantity, Net = RuleDecimal.Read(actual[x.Id].NetSum, 2), Paid = RuleDecimal.Read(actual[x.Id].MoneyPlanned, 2) }).Where(x => x.Net > 0).ToArray();
-            var payable = plannedBonus > 0 && (money == 0 ? S(rules, "fully_paid_with_bonuses") == "no_earn" : !B(rules, "earn_with_redemption"));
+            var earnSuppressed = plannedBonus > 0 && (money == 0 ? S(rules, "fully_paid_with_bonuses") == "no_earn" : !B(rules, "earn_with_redemption"));
             var earnCandidates = new List<Candidate>();
-            if (!payable) foreach (var candidate in earnRaw) { var targets = lines.Where(x => candidate.Targets.Contains(x.Id)).ToArray(); if (targets.Length > 0) earnCandidates.Add(new Candidate { Rule = candidate.Rule, Index = candidate.Index, Family = "earn", Amounts = Effect(candidate.Effect, targets, rules) }); }
+            if (!earnSuppressed) foreach (var candidate in earnRaw) { var targets = lines.Where(x => candidate.Targets.Contains(x.Id)).ToArray(); if (targets.Length > 0) earnCandidates.Add(new Candidate { Rule = candidate.Rule, Index = candidate.Index, Family = "earn", Amounts = Effect(candidate.Effect, targets, rules) }); }
             var earned = Choose(earnCandidates, "earn", rules, lines, lines.ToDictionary(x => x.Id, x => 0M, StringComparer.Ordinal), net);
             // The overall earning cap uses the same quantum as the earning rounding.
             if (S(rules, "max_earn") != "") Cap(earned, Floor(D(rules, "max_earn"), S(rules, "rounding") == "cent" ? .01M : 1M));

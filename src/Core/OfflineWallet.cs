@@ -316,8 +316,8 @@ namespace ZenraLor.Loyalty.Core
                 throw new InvalidOperationException("refund_order_mismatch");
             var prior=(before?.Lines??new RuleReturnedLine[0]).ToDictionary(x=>x.LineId);
             var next=cumulative.Lines.ToDictionary(x=>x.LineId);
-            decimal returnedMoney=0,returnedBonus=0,paidMoney=0,paidBonus=0;
-            var gross=new Dictionary<string,decimal>();var taken=new Dictionary<string,decimal>();
+            decimal returnedMoney=0,returnedBonus=0,priorMoney=0,priorBonus=0;
+            var priorEarning=new Dictionary<string,decimal>();var cumulativeEarning=new Dictionary<string,decimal>();
             foreach(var line in sale.Payment.Lines)
             {
                 if(!next.TryGetValue(line.LineId,out var item))throw new InvalidOperationException("refund_requires_all_original_lines");
@@ -335,23 +335,23 @@ namespace ZenraLor.Loyalty.Core
                 if(rm+rb!=Share(RuleDecimal.Read(line.NetSum,2),quantity,paidQty))
                     throw new InvalidOperationException("refund_tenders_disagree_with_quantity");
                 if(quantity<pq||rm<pm||rb<pb)throw new InvalidOperationException("refund_cumulative_decreased");
-                returnedMoney+=rm;returnedBonus+=rb;paidMoney+=pm;paidBonus+=pb;
+                returnedMoney+=rm;returnedBonus+=rb;priorMoney+=pm;priorBonus+=pb;
                 var earning=RuleDecimal.Read(sale.Earnings.Single(x=>x.Line==line.LineId).Amount,2);
-                gross[line.LineId]=Share(earning,pq,paidQty);
-                taken[line.LineId]=Share(earning,quantity,paidQty);
+                priorEarning[line.LineId]=Share(earning,pq,paidQty);
+                cumulativeEarning[line.LineId]=Share(earning,quantity,paidQty);
             }
             decimal earned;
             // In "returned_items" mode the earning is taken back per line by quantity. In any
             // other mode it is taken back in proportion to the returned share of the order total.
             // Both give the difference between after and before, so repeated partial returns add
             // up to the full amount.
-            if(sale.RefundMode=="returned_items") earned=taken.Values.Sum()-gross.Values.Sum();
+            if(sale.RefundMode=="returned_items") earned=cumulativeEarning.Values.Sum()-priorEarning.Values.Sum();
             else
             {
-                var total=RuleDecimal.Read(sale.Payment.OrderTotal,2);var earnedBefore=RuleDecimal.Read(sale.Earned,2);
-                earned=total==0?0:Share(earnedBefore,returnedMoney+returnedBonus,total)-Share(earnedBefore,paidMoney+paidBonus,total);
+                var total=RuleDecimal.Read(sale.Payment.OrderTotal,2);var saleEarned=RuleDecimal.Read(sale.Earned,2);
+                earned=total==0?0:Share(saleEarned,returnedMoney+returnedBonus,total)-Share(saleEarned,priorMoney+priorBonus,total);
             }
-            return new OfflineRefundDelta{Money=PosApi.Money(returnedMoney-paidMoney),Bonus=PosApi.Money(returnedBonus-paidBonus),Earned=PosApi.Money(earned)};
+            return new OfflineRefundDelta{Money=PosApi.Money(returnedMoney-priorMoney),Bonus=PosApi.Money(returnedBonus-priorBonus),Earned=PosApi.Money(earned)};
         }
         /// <summary>
         /// Share computes amount * quantity / total in whole units of 0.01 for amount and 0.001 for
@@ -463,8 +463,8 @@ namespace ZenraLor.Loyalty.Core
         }
         /// <summary>
         /// Retries the directory lock for up to 300 tries of 10 ms, about 3 seconds. Only the
-        /// listed Win32 error codes are retried, 32 and 33 being sharing and lock violations, and
-        /// any other IOException is thrown at once.
+        /// listed error codes are retried, 32 and 33 being Windows sharing and lock violations and
+        /// 11 EAGAIN on Unix, and any other IOException is thrown at once.
         /// </summary>
         IDisposable Lock()
         {
@@ -543,11 +543,11 @@ namespace ZenraLor.Loyalty.Core
                 foreach(var sale in s.Sales)
                 {
                     var oi=IndexPath("order",sale.Basket.OrderId);
-                    var cancelled=PrivateStorage.Read(oi);
+                    var indexedLease=PrivateStorage.Read(oi);
                     // A cancelled sale does not move an order index that already points at another
                     // lease. This keeps a re-reserve of the same order under a new lease
                     // reachable.
-                    if(!sale.Cancelled||cancelled==null||Encoding.UTF8.GetString(cancelled)==c.Lease.Id)
+                    if(!sale.Cancelled||indexedLease==null||Encoding.UTF8.GetString(indexedLease)==c.Lease.Id)
                         Write(oi,id);
                     Write(IndexPath("quote",sale.Calculation.Quote.Quote.Id),id);
                 }

@@ -44,8 +44,8 @@ namespace ZenraLor.Loyalty.Core {
       // Scaling the quantities by 1000 keeps the whole calculation in integers, because quantities
       // are validated to three decimals. For example, total 10.00, quantity 1 and sold 3 gives
       // 1000*1000 / 3000, which is 333 cents.
-      decimal centsNumerator = total * 100, centsDenominator = quantity * 1000;
-      decimal totalCents = Quotient(centsNumerator, centsDenominator, sold * 1000);
+      decimal lineCents = total * 100, scaledQuantity = quantity * 1000;
+      decimal totalCents = Quotient(lineCents, scaledQuantity, sold * 1000);
       // The bonus share is taken from the already floored line cents in proportion bonus/total,
       // and money gets the remainder. This means money plus bonus always equals totalCents. A line
       // with zero total is skipped to avoid dividing by zero.

@@ -13,7 +13,7 @@ namespace ZenraLor.Loyalty.Core
 {
     internal static class PrivateStorage
     {
-        const int OwnerRead = 256, OwnerWrite = 128, OwnerExecute = 64, ForeignWrite = 18, WindowsPathCapacity = 32768;
+        const int OwnerRead = 256, OwnerWrite = 128, OwnerExecute = 64, ForeignWrite = 18, WindowsPathCapacity = 32768, AtSymlinkNoFollow = 0x100;
         const uint ShareAll = 7, OpenExisting = 3, BackupSemantics = 0x02000000;
 
         [StructLayout(LayoutKind.Explicit, Size = 256)]
@@ -218,9 +218,9 @@ namespace ZenraLor.Loyalty.Core
         }
         static void Protect(string path, bool directory)
         {
-            // 384 is octal 600, read and write for the owner. Adding 64 gives 700 for directories,
+            // Owner read and write is octal 600. Adding OwnerExecute gives 700 for directories,
             // which need execute to be traversed.
-            if (!Windows) { UnixPermissions(path, 384 | (directory ? OwnerExecute : 0)); return; }
+            if (!Windows) { UnixPermissions(path, OwnerRead | OwnerWrite | (directory ? OwnerExecute : 0)); return; }
             ProtectWindows(path, directory);
         }
 
@@ -246,7 +246,7 @@ namespace ZenraLor.Loyalty.Core
             if (!Windows)
             {
                 var mode = UnixPermissions(path);
-                var allowed = 384 | (directory ? OwnerExecute : 0);
+                var allowed = OwnerRead | OwnerWrite | (directory ? OwnerExecute : 0);
                 // Any bit outside owner read/write (and execute for directories) fails the check,
                 // as does a missing owner read. For example, 640 fails because of group read.
                 if ((mode & ~allowed) != 0 || (mode & OwnerRead) == 0 || directory && (mode & OwnerExecute) == 0) throw new UnauthorizedAccessException("private_storage_permissions_unsafe");
@@ -293,10 +293,9 @@ namespace ZenraLor.Loyalty.Core
             if (Windows) { Security(path, (File.GetAttributes(path) & FileAttributes.Directory) != 0); return; }
             UnixMetadata metadata;
             // -100 is AT_FDCWD, which resolves relative paths from the working directory.
-            // OwnerRead (256) is passed as the flag value 0x100, AT_SYMLINK_NOFOLLOW, so links
-            // themselves are inspected. Mask 8 asks for the owner uid, and the result mask must
-            // confirm it was returned.
-            if (Statx(-100, path, OwnerRead, 8, out metadata) != 0 || (metadata.Mask & 8) == 0) throw new IOException("private_storage_owner_unavailable");
+            // AtSymlinkNoFollow inspects links themselves. Mask 8 asks for the owner uid, and the
+            // result mask must confirm it was returned.
+            if (Statx(-100, path, AtSymlinkNoFollow, 8, out metadata) != 0 || (metadata.Mask & 8) == 0) throw new IOException("private_storage_owner_unavailable");
             // Root (uid 0) is accepted as an owner alongside the effective user.
             if (metadata.Owner != GetEffectiveUserId() && metadata.Owner != 0) throw new UnauthorizedAccessException("private_storage_owner_unsafe");
         }
