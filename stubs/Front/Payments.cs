@@ -53,8 +53,9 @@ namespace Front
                 if (sum > 0 && row.Type.ProcessAsDiscount && row.Type.DiscountType != null)
                     s.Discounts.Add(new DiscountLine(Guid.NewGuid(), row.Type.DiscountType, sum, null, s.Payments.First(p => p.Id == row.Id)));
             });
-            ContextOf(paymentItem).ToProcess = sumToProcess;
-            ContextOf(paymentItem).Tip = tipSum;
+            var context = ContextOf(paymentItem);
+            context.ToProcess = sumToProcess;
+            context.Tip = tipSum;
         }
 
         public void PayOrder(IOrder order, bool option1, ICredentials credentials, ChequeAdditionalInfo chequeInfo) { Pay(order.Id, true); }

@@ -97,9 +97,7 @@ namespace Front
         {
             var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length < 1 || words.Length > 2) throw new ArgumentException("usage: past-storno <order number> [cash|card|bonus]");
-            Guid id;
-            lock (orders) id = orders.Values.FirstOrDefault(s => s.Number.ToString() == words[0])?.Id ?? throw new ArgumentException("no order " + words[0]);
-            var past = GetPastOrder(id);
+            var past = GetPastOrder(OrderNumbered(words[0]).Id);
             try { StornoPastOrder(past, PaymentTypeNamed(words.Length == 2 ? words[1] : "cash"), ReturnWithoutWriteoff, past.RestaurantSection, past.OrderType, Cashier, null, null, null); }
             catch (PaymentActionFailedException e) { ShowErrorPopup(e.Message); }
         }
